@@ -32,12 +32,12 @@ namespace Telrovik.DataMigrationLayer
 
     public enum LoginPasswordBehavior
     {
-      // Entries in tblLogIn.Login wil be set to NULL, so the legacy program won't be able to logon with them.
+      // Logins get no password, so nobody can log on with them until one is set.
       SetInvalid,
       // Use any logic that is in CreateNewUserLogin or wherever the logic resides in the application code.
       SetByPattern,
       // Use the contents of the supplied file to set the passwords.
-      // Each line must end with the PN who owns this password
+      // Each line holds the user name, a tab, then the password.
       SetByFile,
     }
 
@@ -331,7 +331,7 @@ namespace Telrovik.DataMigrationLayer
       // Do not display progress when output is redirected.
       if (Console.IsOutputRedirected ||
         Console.IsErrorRedirected ||
-        !Console.CursorVisible)
+        OperatingSystem.IsWindows() && !Console.CursorVisible)
       {
         return;
       }

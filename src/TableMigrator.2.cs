@@ -780,6 +780,28 @@ namespace Telrovik.DataMigrationLayer
                         .Select(r => new CheckError(r[numberColumn], $"Das übergeordnete Objekt '{r["Parent"]}' ist vom Typ bebuchbar.", null));
         }
 
+        /// <summary>
+        /// Gives every object the level whose number is the longest prefix one to five characters
+        /// shorter, as CheckParentsByNumber finds it, as its parent; then parentOverride may
+        /// replace it, null keeping it.
+        /// </summary>
+        protected void SetParentsByNumber<TBase, TLevel>(Func<TBase, int?> parentOverride)
+            where TBase : BusinessBaseObject
+            where TLevel : TBase
+        {
+            var all = Context.Set<TBase>().ToArray();
+            var levels = all.OfType<TLevel>().ToDictionary(l => l.Nummer, l => l.Id);
+            foreach (var item in all)
+            {
+                var parentId = Context.Entry(item).Property<int?>("ParentId");
+                parentId.CurrentValue = Enumerable.Range(1, 5).Where(i => i < item.Nummer.Length)
+                    .Select(i => item.Nummer.Substring(0, item.Nummer.Length - i))
+                    .Where(levels.ContainsKey).Select(n => (int?)levels[n]).FirstOrDefault();
+                parentId.CurrentValue = parentOverride(item) ?? parentId.CurrentValue;
+            }
+            ContextSave();
+        }
+
         protected void Detach(object obj)
         {
             var objContext = ((IObjectContextAdapter)Context).ObjectContext;

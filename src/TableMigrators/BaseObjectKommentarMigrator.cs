@@ -1,7 +1,6 @@
 using Telrovik.DataMigrationLayer.Extensions;
 using Telrovik.DataModels.Base;
 using Telrovik.DataModels.Business;
-using static Telrovik.DataMigrationLayer.TableMigrators.TableMigrator;
 using System;
 using System.Collections.Generic;
 using System.Linq;

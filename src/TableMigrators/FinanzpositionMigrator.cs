@@ -2,7 +2,6 @@ using Telrovik.DataModels.Business;
 using Telrovik.DataModels.Controlling.Bilanz;
 using System.Collections.Generic;
 using System.Linq;
-using static Telrovik.DataMigrationLayer.TableMigrators.TableMigrator;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators
 {

@@ -3,7 +3,6 @@ using Telrovik.DataModels.Controlling.Bilanz;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Telrovik.DataMigrationLayer.TableMigrators.TableMigrator;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators
 {

@@ -4,7 +4,6 @@ using Telrovik.Shared;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using static Telrovik.DataMigrationLayer.TableMigrators.TableMigrator;
 using static Telrovik.Shared.Functions;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators

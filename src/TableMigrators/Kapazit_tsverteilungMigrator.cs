@@ -91,7 +91,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 				"WHERE" + notNull + " NOT EXISTS (" +
 					"SELECT " + keyColumn + " " +
 					"FROM " + referenceTable + " ref " +
-					"WHERE ref." + keyColumn + " = b." + keyColumn + " AND " + where +
+					"WHERE ref." + keyColumn + " = b." + keyColumn + " AND (" + where + ")" +
 				")")
 				.Select(i =>
 					new CheckError(GetItemKey(i), string.Format("{0} '{1}' existiert nicht", displayName, i[keyColumn])));

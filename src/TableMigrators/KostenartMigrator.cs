@@ -245,7 +245,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
         IEnumerable<CheckError> GetWithDeletedParents()
         {
-            // Reads all rows, including the base number, because Select ignores WhereCondition.
+            // Reads all rows but the base number, which Select leaves out through WhereCondition.
             var data = Select(KeyField, "KArtName", "Aktuell").Select(e => new { Nummer = e[KeyField].To<string>(), Name = e["KArtName"].To<string>(), Aktuell = e["Aktuell"].To<bool>() }).ToArray();
             return data
                    .Select(k => new { Kostenart = k, Parents = data.Where(p => k.Nummer.StartsWith(p.Nummer)) })

@@ -134,8 +134,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
             foreach (var item in items)
             {
                 var kostenträger = all[(string)item["KTrNr"]];
-                kostenträger.Planungssperre = Cast(item["Gesperrt"], false);
-                kostenträger.Buchungssperre = Cast(item["ZumBuchenGesperrt"], false);
+                kostenträger.Planungssperre = Cast<bool>(item["Gesperrt"], false);
+                kostenträger.Buchungssperre = Cast<bool>(item["ZumBuchenGesperrt"], false);
             }
 
             Context.SaveChanges();
@@ -180,9 +180,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 Ziel = Cast<string>(data["Ziel"]),
                 Fazitbeschreibung = Cast<string>(data["Fazitbeschreibung"]),
                 Preispolitik = Cast<string>(data["Preispolitik"]),
-                Wettbewerb = Cast(data["Wettbewerb"], false),
-                InhaltModifizieren = Cast(data["InhaltModifizieren"], false),
-                Beratung = Cast(data["Beratung"], false),
+                Wettbewerb = Cast<bool>(data["Wettbewerb"], false),
+                InhaltModifizieren = Cast<bool>(data["InhaltModifizieren"], false),
+                Beratung = Cast<bool>(data["Beratung"], false),
                 BeschlussVV = Cast<DateTime?>(data["StatusDatum"]),
                 Statustext = Cast<string>(data["StatusText"]),
                 Bemerkung = Cast<string>(data["Bemerkung"]),
@@ -194,7 +194,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
             CreateACL(result);
 
             // Values with no defined enum member leave Preisanpassung at its default.
-            var preisAnp = Cast(data["Preisanpassung"], 0);
+            var preisAnp = Cast<int>(data["Preisanpassung"], 0);
             if (Enum.IsDefined(typeof(KostenträgerPriceAdjustment), preisAnp))
                 result.Preisanpassung = (KostenträgerPriceAdjustment)preisAnp;
 

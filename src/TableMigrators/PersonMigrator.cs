@@ -51,7 +51,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 Kategorie = kategorie,
                 Geschlecht = (Cast<string>(data["Geschlecht"]) ?? "m") == "m" ? Sex.Male : Sex.Female,
                 EMail = Cast<string>(data["EMail"]),
-                Elternzeit = Cast(data["Erziehungsurlaub"], false),
+                Elternzeit = Cast<bool>(data["Erziehungsurlaub"], false),
                 Teilzeit = GetDecimal(data["Teilzeit"]),
                 BefristetBis = Cast<DateTime?>(data["BefristetBis"])
             };

@@ -43,6 +43,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
             // This query is only composed here; it runs against the database when counted and
             // again when enumerated, after the first loop has set up lists that are still unsaved.
             var otherGroup = Context.Set<Projekt>().Where(p => teamProjects.Contains(p.Nummer))
+                .Select(p => new { p.Nummer, p.AccessControlList, p.VerantwortlicherId }).AsEnumerable()
                 .Select(p => new { p.Nummer, p.AccessControlList, Responsibles = new[] { p.VerantwortlicherId }.Where(i => i.HasValue).Select(i => i.Value) });
             var current = 0;
             // Each row and each team project reports one step, so progress stays below 1 and

@@ -30,13 +30,13 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
             // references.
             return GetUnbebuchbare()
                 .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", "00000"))
-                .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", "00000"))
-                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", emptyNameAllowed: false))
-                .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", emptyNameAllowed: false))
+                .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", "0000"))
+                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", allowEmpty: false))
+                .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", allowEmpty: false))
                 .Concat(CheckReference<ArtikelMigrator>("Artikel"))
                 .Concat(GetInvalidPeriode())
                 .Concat(GetOutsideProjectTerm())
-                .Concat(CheckOptionalReference<PlanstandMigrator>("Planstand", "Belegdatum", emptyNameAllowed: false))
+                .Concat(CheckOptionalReference<PlanstandMigrator>("Planstand", "Belegdatum", allowEmpty: false))
                 .Concat(GetInvalidPriority());
         }
 
@@ -99,13 +99,13 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
 
                     // Add throws if a source key appears twice.
                     ps.Add((int)data[KeyField], p);
-                    LazyAdd(p, replace: false);
+                    LazyAdd(p, detach: false);
 
                     progress?.Report(++count / numItems);
                 }
 
                 // Without reversals this is the only pass, so it finishes with replace enabled.
-                LazyFinish(replace: !CanStorno);
+                LazyFinish(detach: !CanStorno);
             }
 
             if (CanStorno)
@@ -123,12 +123,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                         int originalBuchungId = ps[stornoVon].Id;
 
                         p.StorniertId = originalBuchungId;
-                        LazyAdd(p, replace: true);
+                        LazyAdd(p, detach: true);
 
                         progress?.Report(++count / numItems);
                     }
 
-                    LazyFinish(replace: true);
+                    LazyFinish(detach: true);
                 }
             }
 
@@ -151,7 +151,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 ProjektId = projId,
                 Planstand = planstand,
                 Periode = new DateTime(year: (int)data["WJ"], month: (int)data["Periode"], day: 1),
-                Priorität = Cast(data["Priorität"], 1),
+                Priorität = Cast<int>(data["Priorität"], 1),
                 Text = desc.Text,
                 Beschreibung = desc.Beschreibung,
                 Menge = (int)data["Menge"],

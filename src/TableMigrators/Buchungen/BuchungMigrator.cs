@@ -6,7 +6,6 @@ using Telrovik.DataModels.Business;
 using Telrovik.DataModels.Controlling.Finanzcontrolling;
 using Telrovik.DataMigrationLayer.Extensions;
 using Telrovik.DataMigrationLayer.Solutions;
-using Utils;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
 {
@@ -45,7 +44,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         /// Receives the text already split into first line and remaining lines, plus the resolved
         /// ids; cost centre and account are always set.
         /// </summary>
-        protected abstract T GetNewObject(IDictionary<string, object> data, (string, string) desc, int kartId, int kstId, int? ktrId, int? projId);
+        protected abstract T GetNewObject(IDictionary<string, object> data, (string Text, string Beschreibung) desc, int kartId, int kstId, int? ktrId, int? projId);
 
         #region Errors
 
@@ -56,8 +55,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                                                                .Concat(CheckRequiredField<EmptyBuchungstext>("Text"))
                                                                .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", "00000", "KArtNr"))
                                                                .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", "0000", "KStNr"))
-                                                               .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", virtualKey: true))
-                                                               .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", virtualKey: true))
+                                                               .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", allowEmpty: true))
+                                                               .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", allowEmpty: true))
                                                                .Concat(CheckNBFinanzRange())
                                                                .Concat(GetInvalidPeriode())
                                                                .Concat(GetOutsideProjectTerm())
@@ -101,7 +100,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         /// The year range follows DateTime so that the period can later be turned into a date
         /// without overflow.
         /// </summary>
-        protected IEnumerable<CheckError> GetInvalidPeriode() => SelectWhere($"{WhereConditionPrefix} Periode NOT BETWEEN 1 AND 12 OR WJ NOT BETWEEN {DateTime.MinValue.Year} AND {DateTime.MaxValue.Year}", KeyField, "Periode", "WJ").Select(i => GetError(i, $"Periode {i["Periode"].ToString().PadLeft(2, '0')}/{i["WJ"].ToString().PadLeft(4, '0')} ist ungültig"));
+        protected IEnumerable<CheckError> GetInvalidPeriode() => SelectWhere($"{WhereConditionPrefix} (Periode NOT BETWEEN 1 AND 12 OR WJ NOT BETWEEN {DateTime.MinValue.Year} AND {DateTime.MaxValue.Year})", KeyField, "Periode", "WJ").Select(i => GetError(i, $"Periode {i["Periode"].ToString().PadLeft(2, '0')}/{i["WJ"].ToString().PadLeft(4, '0')} ist ungültig"));
 
         /// <summary>
         /// Long-term projects are exempt; only the year is compared, so any month inside the start
@@ -183,7 +182,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 if (string.IsNullOrWhiteSpace(tableAlias)) tableAlias = "1 = 1";
                 // Selects bookings whose chain reaches a booking that cancels nothing after
                 // exactly depth steps, i.e. the cancellations one level above the last pass.
-                var sql = $"SELECT _0.* FROM (SELECT * FROM {TableName} WHERE {WhereConditionPrefix} StornoVon IS NOT NULL) _0 {join} WHERE {tableAlias} AND NOT EXISTS (SELECT * FROM {TableName} ref WHERE ref.LfdNr = _{depth}.StornoVon AND ref.StornoVon IS NOT NULL)";
+                var sql = $"SELECT _0.* FROM (SELECT * FROM {TableName} WHERE {WhereConditionPrefix} StornoVon IS NOT NULL) _0 {join} WHERE {tableAlias} AND NOT EXISTS (SELECT * FROM {TableName} ref WHERE ref.{KeyField} = _{depth}.StornoVon AND ref.StornoVon IS NOT NULL)";
                 var data = GetDatabaseRows(sql);
                 // The loop ends after the first depth that returns no rows.
                 anyMore = data.Any();
@@ -219,7 +218,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         {
             var kostenartIds = SelectGroups(WhereCondition, "KArtNr").Select(r => kostenarten[r["KArtNr"].To<string>()]).ToArray();
             var requiredFlag = RequiresArtikelplanung;
-            foreach (var kostenart in Context.Set<Kostenart>().Where(k => k.Bilanzposition.Gruppe != Gruppe.Bestandskonto && k.Artikelplanung != requiredFlag && kostenartIds.Contains(k.Id)).ToArray())
+            foreach (var kostenart in Context.Set<Kostenart>().Where(k => k.Bilanzposition.Gruppe != Telrovik.DataModels.Controlling.Bilanz.BilanzpositionBase.Bilanzgruppe.Verhaeltnis && k.Artikelplanung != requiredFlag && kostenartIds.Contains(k.Id)).ToArray())
             {
                 kostenart.SetArtikelplanung(requiredFlag);
             }

@@ -46,7 +46,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 Belegnummer = Cast<string>(data["Belegnr"]),
                 Periode = new DateTime(year: (int)data["WJ"], month: (int)data["Periode"], day: 1),
                 Quelle = Cast<string>(data["Quelle"]),
-                NBFinanz = Cast(data["NBFinanz"], NBFinanz.Ext_BK),
+                NBFinanz = Cast<NBFinanz>(data["NBFinanz"], NBFinanz.Ext_BK),
                 Text = desc.Text,
                 Beschreibung = desc.Beschreibung,
                 InvoiceDate = Cast<DateTime?>(data["Abrechnungsdatum"])

@@ -58,8 +58,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 Planstand = planstand,
                 Periode = new DateTime(year: (int)data["WJ"], month: (int)data["Periode"], day: 1),
                 Quelle = Cast<string>(data["Quelle"]),
-                NBFinanz = Cast(data["NBFinanz"], NBFinanz.Ext_BK),
-                Priorität = Cast(prio, 1),
+                NBFinanz = Cast<NBFinanz>(data["NBFinanz"], NBFinanz.Ext_BK),
+                Priorität = Cast<int>(prio, 1),
                 Text = desc.Text,
                 Beschreibung = desc.Beschreibung,
             };

@@ -45,7 +45,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
                                   @" JOIN tblUmlagenSchlüssel ON tblUmlagenSchlüssel.UmlagenNr = " + TableName + @".UmlagenNr " +
                                   $@"WHERE UmlagenArt = {UmlagenArt} " +
                                   @"AND Basistabelle = 'tblUmlagenSchlüssel' AND NOT EXISTS(SELECT 1 FROM" +
-                                  @" tblKostenträger WHERE KTrNr != '{KostenträgerMigrator.BaseNumber}' AND KTrNr = tblUmlagenSchlüssel.An)")
+                                  $@" tblKostenträger WHERE KTrNr != '{KostenträgerMigrator.BaseNumber}' AND KTrNr = tblUmlagenSchlüssel.An)")
                 .Select(e => new CheckError(e["UmlagenNr"], $"Der angegebene Kostenträger {e["An"]} existiert nicht."));
         }
 

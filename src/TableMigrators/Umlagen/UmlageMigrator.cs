@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using static Telrovik.DataMigrationLayer.SQLData;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen {
 
