@@ -232,7 +232,8 @@ INSERT INTO tblPlanungsDaten VALUES
  -- FAULT: empty cost object number (EmptyNumberToNull)
  (8,'FC 2025','2025-03-31 00:00:00','Honorar Innovationstag','62100','4220','',NULL,800.00,2025,6,'Forecast',NULL,1,NULL,'2025-03-31 12:00:00','Schmidt, Jonas'),
  (9,'FC 2025','2025-03-31 00:00:00','Gehälter Portal','61100','4110',NULL,'101',5200.00,2025,1,'Forecast',0,1,NULL,'2025-03-31 12:00:00','ebeispiel'),
- (10,'Plan 2025','2024-10-01 00:00:00','Portalwartung','62100','4110',NULL,'102',450.00,2025,7,'Planung',NULL,2,NULL,'2024-10-01 12:00:00','unbekannt');
+ (10,'Plan 2025','2024-10-01 00:00:00','Portalwartung','62100','4110',NULL,'102',450.00,2025,7,'Planung',NULL,2,NULL,'2024-10-01 12:00:00','unbekannt'),
+ (11,'FC 2025','2025-03-31 00:00:00','Storno Gehälter Portal','61100','4110',NULL,'101',-5200.00,2025,1,'Forecast',0,1,9,'2025-04-02 12:00:00','ebeispiel');
 
 -- Medium-term plan bookings ('MF %', WJ >= sysJahr + 2); this table has no Priorität column.
 CREATE TABLE tblFinanzplanung (LfdNr int PRIMARY KEY, Belegnr nvarchar(20) COLLATE NOCASE, Belegdatum datetime, Text ntext COLLATE NOCASE,
