@@ -30,16 +30,14 @@ namespace Telrovik.DataMigrationLayer
         if (Attribute.GetCustomAttribute(field,
               typeof(DescriptionAttribute)) is DescriptionAttribute attribute)
         {
-          // The cast throws when value is not a string, even though the empty check above accepted
-          // any object.
-          if (attribute.Description == (string) value)
+          if (attribute.Description == value as string)
           {
             return (T) field.GetValue(null);
           }
         }
         else
         {
-          if (field.Name == (string) value)
+          if (field.Name == value as string)
           {
             return (T) field.GetValue(null);
           }
@@ -50,11 +48,11 @@ namespace Telrovik.DataMigrationLayer
     }
     public static T To<T>(this object obj, object defaultValue = null)
     {
-      // DBNull and null both give the caller's default, while an empty string gives default(T) and
-      // ignores that default.
+      // DBNull and null both give the caller's default, or default(T) when there is none, while an
+      // empty string gives default(T) and ignores that default.
       if (obj is DBNull || obj == null)
       {
-        return (T)defaultValue;
+        return (T)(defaultValue ?? default(T));
       }
       else if (obj is string strObj && string.IsNullOrEmpty(strObj))
       {

@@ -174,6 +174,7 @@ namespace Telrovik.DataMigrationLayer
 
     private void SetUpMigrators()
     {
+      Migrators.Clear();
       if (migratorSelectorMode == MigratorSelectorMode.Skip)
       {
         SetUpMigratorsWithSkip();
@@ -189,6 +190,7 @@ namespace Telrovik.DataMigrationLayer
       IEnumerable<Type> migratorTypesFixingRichtext =
         AssemblyUtils.GetTypesDerived(typeof(TableMigrator), false)
           .Where(t => !t.IsAbstract && AssemblyUtils.Implements<IFixesRichText>(t));
+      Migrators.Clear();
 
       foreach (Type migratorType in migratorTypesFixingRichtext)
       {
@@ -218,15 +220,14 @@ namespace Telrovik.DataMigrationLayer
         .ToDictionary(t => t, t => t.GetCustomAttributes<RequiresMigratorAttribute>(true)
           .SelectMany(a => a.RequiredTypes));
 
-      // Only the raw selector is matched against dependency names here, unlike the filter above,
-      // which also tries the "Migrator" suffix.
-      if (typesWithRequires.Any(e => e.Value.Any(t => migratorSelector.Any(sm => MigratorIsMatch(t.Name, sm)))))
+      // Dependency names are matched like the filter above, with and without the "Migrator" suffix.
+      if (typesWithRequires.Any(e => e.Value.Any(t => migratorSelector.Any(sm => MigratorIsMatch(t.Name, sm) || MigratorIsMatch(t.Name, sm + "Migrator")))))
       {
         throw new InvalidOperationException("Es gibt Migratoren, die von mindestens einem der zu überspringenden abhängig ist.");
       }
 
       // Each pass adds every migrator whose requirements are already present; a requirement that
-      // is skipped, abstract or cyclic never becomes present, so the loop keeps spinning.
+      // is abstract or cyclic never becomes present, so the loop keeps spinning.
       while (typesWithRequires.Count > 0)
       {
         foreach (Type typeWithRequires in typesWithRequires
@@ -310,8 +311,11 @@ namespace Telrovik.DataMigrationLayer
         var progress = new Progress<double>(DisplayProgress);
         migrator.MigrateTable(progress);
         stopwatch.Stop();
-        // Overwrites the progress text with the elapsed time.
-        Console.SetCursorPosition(baseLeftPosition, Console.CursorTop);
+        // Overwrites the progress text with the elapsed time; redirected output has no cursor.
+        if (!Console.IsOutputRedirected)
+        {
+          Console.SetCursorPosition(baseLeftPosition, Console.CursorTop);
+        }
         Console.WriteLine($"{stopwatch.Elapsed,21:h':'mm':'ss','ff}");
       }
       Context.Configuration.AutoDetectChangesEnabled = true;

@@ -109,6 +109,10 @@ namespace Telrovik.DataMigrationLayer
                     continue;
                 }
                 Context.Set(type.Key).AddRange(type.Value);
+                foreach (var newObj in type.Value)
+                {
+                    newObjectsInSet.Add(newObj);
+                }
                 lazyObjects[type.Key].Clear();
             }
             ContextSave();
@@ -383,9 +387,8 @@ namespace Telrovik.DataMigrationLayer
         {
             InitializePersonCache();
 
-            // Blank PN gives null, but a PN that is not in the cache throws KeyNotFoundException
-            // instead of giving null.
-            return string.IsNullOrWhiteSpace(pn) ? null : personCache[pn];
+            // A blank PN, or one that is not in the cache, gives null.
+            return string.IsNullOrWhiteSpace(pn) || !personCache.TryGetValue(pn, out var person) ? null : person;
         }
 
         protected Person GetPersonByPN(object pnStringObject)

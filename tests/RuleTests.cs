@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
+using Telrovik.DataAccessLayer;
+using Telrovik.DataModels.Staff;
 using Xunit;
 using static Telrovik.DataMigrationLayer.DataMigrator;
 
@@ -42,7 +46,7 @@ namespace Telrovik.DataMigrationLayer.Tests
 		}
 
 		[Fact]
-		public void Selectors_refuse_a_skip_others_depend_on_match_wildcards_and_select_only()
+		public async Task Selectors_refuse_a_skip_others_depend_on_match_wildcards_and_select_only()
 		{
 			var legacy = new Legacy();
 			var refused = legacy.Run("check", "--skip", "KostenstelleMigrator");
@@ -50,8 +54,46 @@ namespace Telrovik.DataMigrationLayer.Tests
 
 			Assert.Equal(1, refused.ExitCode);
 			Assert.Contains("Es gibt Migratoren, die von mindestens einem der zu überspringenden abhängig ist.", refused.Output);
+			await Task.Run(() => Assert.Throws<InvalidOperationException>(() => legacy.Check(MigratorSelectorMode.Skip, "Kostenstelle"))).WaitAsync(TimeSpan.FromMinutes(1));
 			Assert.Equal(all.Except(new[] { "KTr-zu-KTr-Umlage", "Kapazitätsverteilung" }), legacy.Check(MigratorSelectorMode.Skip, "*Umlage", "Kapazitäts?erteilung").Select(g => g.Key));
 			Assert.Equal(new[] { "Kostenstellenberechtigung" }, legacy.Check(MigratorSelectorMode.SelectedOnly, "Person*", "Kostenstelle*").Select(g => g.Key));
+		}
+
+		[Fact]
+		public void Check_then_migrate_on_one_migrator_migrates_each_table_once_and_leaves_its_rows_untracked()
+		{
+			var legacy = new Legacy();
+			using (var context = new ControllingContext(legacy.Target))
+			{
+				TargetTables.Create(context);
+				var migrator = new DataMigrator(context, legacy.Connection, new[] { "Personalkategorie" }, MigratorSelectorMode.SelectedOnly);
+				migrator.Check().ToList();
+				migrator.StartMigration();
+
+				Assert.Equal(new[] { "Automatisch angelegte Personen" }, context.ChangeTracker.Entries<Personalkategorie>().Select(e => e.Entity.Name));
+			}
+			Assert.Equal("Auszubildende|Automatisch angelegte Personen|Festangestellte", Legacy.Query(legacy.Target, "SELECT Name FROM Personalkategorie ORDER BY Name"));
+		}
+
+		[Fact]
+		public void Migrate_takes_categories_without_instructions_locked_statistics_centres_unknown_users_any_case_and_keys_of_both_cost_object_allocations()
+		{
+			var legacy = new Legacy(
+				"INSERT INTO tblPlanstände VALUES ('2024-11-15 00:00:00', 'Nachtrag', NULL, NULL)",
+				"INSERT INTO tblAuftragsArten VALUES (5, 'Kopierauftrag', '62200', '4220', 0.1, 1, '2023-01-01 10:00:00', 'mmuster')",
+				"INSERT INTO tblLeistungsarten VALUES ('Kopierauftrag', 'Schwarzweiß', 1, 0.1)",
+				"INSERT INTO tblHilfen VALUES ('ghost', '9999')",
+				"INSERT INTO tblKostenstellen VALUES ('4160', 'X', 'Statistik', NULL, NULL, NULL, '4100', NULL, 1, NULL, 1, 1, 1, '2024-01-01 00:00:00', 'ghost')",
+				"INSERT INTO tblFinanzpositionsZuordnung VALUES ('11', '61100', 'saldo', 0)",
+				"INSERT INTO tblUmlagen VALUES (7, 3, 0, 'Köpfe auf Beratung', 7, 'tblVerteilungsschlüssel', NULL, '100001', NULL, 1, '2024-01-15 10:00:00', 'mmuster')",
+				"INSERT INTO tblUmlagenSchlüssel VALUES (7, 'Köpfe', '100001', NULL)");
+
+			Assert.Equal(0, legacy.Run("migrate", "--skip", "LoginInformation").ExitCode);
+
+			Assert.Equal("Kopierauftrag", Legacy.Query(legacy.Target, "SELECT Name FROM Auftragsart WHERE Name = 'Kopierauftrag'"));
+			Assert.Equal("1 1 DBM001", Legacy.Query(legacy.Target, "SELECT k.Planungssperre || ' ' || k.Buchungssperre || ' ' || p.PN FROM KostenstelleBase k JOIN Person p ON p.Id = k.ModifiedBy_Id WHERE k.Nummer = '4160'"));
+			Assert.Equal("1", Legacy.Query(legacy.Target, "SELECT COUNT(*) FROM Finanzpositionszuordnung z JOIN FinanzpositionBase f ON f.Id = z.FinanzpositionId WHERE f.Nummer = '11'"));
+			Assert.Equal("3|2", Legacy.Query(legacy.Target, "SELECT w.Wert FROM Kostenträgerwert w JOIN Verteilungsschlüssel s ON s.Id = w.Kostenträgerschlüssel_Id WHERE s.Name = 'Köpfe' ORDER BY w.Id"));
 		}
 
 		[Fact]
@@ -76,7 +118,7 @@ namespace Telrovik.DataMigrationLayer.Tests
 		}
 
 		[Fact]
-		public void Checks_report_missing_references_empty_required_fields_all_numbers_and_types_within_their_own_rows()
+		public async Task Checks_report_missing_references_empty_required_fields_all_numbers_and_types_within_their_own_rows()
 		{
 			var legacy = new Legacy(
 				"INSERT INTO tblKostenstellen (KStNr, Typ, KStName, Bereich, Aktuell, KStBereich) VALUES ('4130', 'Q', 'Falscher Typ', 1, 1, '4100'), ('4140', 'b', 'Kleiner Typ', 1, 1, '4100'), ('4150', 'X', 'Statistik', 1, 1, '4100')",
@@ -85,9 +127,12 @@ namespace Telrovik.DataMigrationLayer.Tests
 				"INSERT INTO tblArtikelplanung VALUES (90, 'Plan 2025', '2024-10-01', 'A-100', '62200', '0000', '110001', NULL, 2025, 4, 1, 'Alle', 1, 1, NULL, NULL, NULL)",
 				"INSERT INTO tblPlanungsDaten (LfdNr, Belegnr, Belegdatum, Text, KArtNr, KStNr, KTrNr, Betrag, WJ, Periode, Priorität) VALUES " +
 				"(90, 'Plan 2025', '2024-10-01', 'Falsche Kostenart', '99999', '4110', NULL, 1, 2025, 1, 1), (91, 'Plan 2025', '2024-10-01', ' * ', '61100', '0000', 'XYZ', 1, 2025, 13, 1), " +
-				"(92, 'FC 2025', '2025-03-31', 'Falsches Jahr', '61100', '4110', NULL, 1, 0, 1, 1)");
+				"(92, 'FC 2025', '2025-03-31', 'Falsches Jahr', '61100', '4110', NULL, 1, 0, 1, 1)",
+				"INSERT INTO tblPlanungsDaten (LfdNr, Belegnr, Belegdatum, Text, KArtNr, KStNr, ProjektNr, Betrag, WJ, Periode, Priorität) VALUES (93, 'FC 2025', '2025-03-31', 'Leeres Projekt', '61100', '4110', '', 1, 2025, 1, 1)",
+				"INSERT INTO tblKostenarten (KArtNr, Typ, KArtName, Bilanzposition, Finanzposition, PlanVerteilung, ReWe, ArtikelPlanung, KTrRelevanz, Aktuell) VALUES ('64100', 'B', 'Anlagen', '11', '', 'Winter', 0, 0, 1, 1)",
+				"UPDATE tblProjekte SET Projektbereich = '102' WHERE ProjektNr = '100'");
 
-			var errors = legacy.Check().ToDictionary(g => g.Key, g => g.Select(e => e.ToString()).ToList());
+			var errors = (await Task.Run(() => legacy.Check()).WaitAsync(TimeSpan.FromMinutes(1))).ToDictionary(g => g.Key, g => g.Select(e => e.ToString()).ToList());
 
 			Assert.Equal(new[] { "4130: Der Typ 'Q' ist ungültig.", "4150: Der Typ 'X' ist ungültig." }, errors["Kostenstelle"].Where(e => e.Contains("ist ungültig")));
 			Assert.Contains(errors["Kapazitätsverteilung"], e => e.EndsWith("Kostenstelle '4999' existiert nicht"));
@@ -102,6 +147,10 @@ namespace Telrovik.DataMigrationLayer.Tests
 				"91: Kostenträger \"XYZ\" existiert nicht",
 				"91: Periode 13/2025 ist ungültig" }, plan.OrderBy(e => e));
 			Assert.Contains("92: Periode 01/0000 ist ungültig", errors["Forecastbuchung"]);
+			Assert.Contains("93: Die Projektnummer darf nicht leer sein.", errors["Forecastbuchung"]);
+			Assert.DoesNotContain("93: Die Projektnummer darf nicht leer sein.", errors["Planbuchung"]);
+			Assert.DoesNotContain(errors.GetValueOrDefault("Kostenart", new List<string>()), e => e.StartsWith("64100"));
+			Assert.Contains(errors["Projekt"], e => e.Contains("Endlosreferenz"));
 		}
 
 		[Fact]
@@ -138,7 +187,7 @@ namespace Telrovik.DataMigrationLayer.Tests
 		[Fact]
 		public void Each_solution_repairs_the_rows_it_is_offered_for()
 		{
-			var legacy = new Legacy();
+			var legacy = new Legacy("INSERT INTO IHKtblPersonalzuordnungSpeichern_Quartale VALUES (12, '1002', 'Plan 2025', NULL, '4210', '110001', NULL, 0.4, NULL, 0, '2024-09-01 12:00:00', 'Muster, Max')");
 			// One error of each message, so each solution runs once for each kind of fault.
 			var offered = legacy.Check().SelectMany(g => g).Where(e => e.GetType().IsGenericType).GroupBy(e => e.Error).Select(g => g.First()).ToList();
 
@@ -155,7 +204,8 @@ namespace Telrovik.DataMigrationLayer.Tests
 			Assert.DoesNotContain(legacy.Check().SelectMany(g => g), e => e.GetType().IsGenericType);
 			Assert.Equal("100.13", Legacy.Query(legacy.Connection, "SELECT Betrag FROM tblPlanungsDaten WHERE LfdNr = 4"));
 			Assert.Equal("[Kein Text]", Legacy.Query(legacy.Connection, "SELECT Text FROM tblPlanungsDaten WHERE LfdNr = 5"));
-			Assert.Equal("0.3", Legacy.Query(legacy.Connection, "SELECT ROUND(SUM(Aufteilung), 10) FROM IHKtblPersonalzuordnungSpeichern_Quartale WHERE PN = '1002' AND KTrNr = '110001' AND Basis = 'Plan 2025' GROUP BY PN HAVING COUNT(*) = 1"));
+			Assert.Equal("0.3", Legacy.Query(legacy.Connection, "SELECT ROUND(SUM(Aufteilung), 10) FROM IHKtblPersonalzuordnungSpeichern_Quartale WHERE PN = '1002' AND KTrNr = '110001' AND Basis = 'Plan 2025' AND Aktuell = 1 GROUP BY PN HAVING COUNT(*) = 1"));
+			Assert.Equal("0.4", Legacy.Query(legacy.Connection, "SELECT Aufteilung FROM IHKtblPersonalzuordnungSpeichern_Quartale WHERE LfdNr = 12"));
 			Assert.Equal("True", Legacy.Query(legacy.Connection, "SELECT Langzeitprojekt FROM tblProjekte WHERE ProjektNr = '103'"));
 			Assert.Equal("", Legacy.Query(legacy.Connection, "SELECT ProjektBeginn FROM tblProjekte WHERE ProjektNr = '104'"));
 		}

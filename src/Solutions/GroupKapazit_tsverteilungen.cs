@@ -44,11 +44,11 @@ namespace Telrovik.DataMigrationLayer.Solutions
 					// Only the quarter table groups by Quartal; the NULL-equal test lets rows with
 					// no quarter match each other, which plain equality would never do.
 					var where = item.Table == quartalTableName ? " AND ((Quartal IS NULL AND @p_Quartal IS NULL) OR Quartal = @p_Quartal)" : string.Empty;
-					// Removes every other row of the group; it matches KTrNr and ProjektNr
-					// NULL-to-NULL just as GROUP BY treated them, so all rows that were summed are
-					// deleted.
+					// Removes every other current row of the group; it matches KTrNr and ProjektNr
+					// NULL-to-NULL just as GROUP BY treated them, so all rows that were summed, and
+					// only those, are deleted.
 					using (SqlCommand cmd = new SqlCommand("DELETE FROM " + item.Table +
-						" WHERE LfdNr != @p_LfdNr AND PN = @p_PN AND Basis = @p_Basis" + where + " AND KStNr = @p_KStNr AND ((@p_KTrNr IS NULL AND KTrNr IS NULL) OR KTrNr = @p_KTrNr) AND ((@p_ProjektNr IS NULL AND ProjektNr IS NULL) OR ProjektNr = @p_ProjektNr)", connection, transaction))
+						" WHERE LfdNr != @p_LfdNr AND Aktuell = 1 AND PN = @p_PN AND Basis = @p_Basis" + where + " AND KStNr = @p_KStNr AND ((@p_KTrNr IS NULL AND KTrNr IS NULL) OR KTrNr = @p_KTrNr) AND ((@p_ProjektNr IS NULL AND ProjektNr IS NULL) OR ProjektNr = @p_ProjektNr)", connection, transaction))
 					{
 						cmd.Parameters.AddWithValue("@p_LfdNr", item.LfdNr);
 						cmd.Parameters.AddWithValue("@p_PN", item.PN);

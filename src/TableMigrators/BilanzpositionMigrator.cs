@@ -29,7 +29,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         {
             return CheckParentsByNumber()
             .Concat(CheckRequiredFields("Bezeichnung"))
-                .Concat(SelectWhere(true, "LOWER(Typ) NOT IN ('b', 's', 'x')", keyField, "Typ").Select(e => new CheckError(keyField, "Unbekannter Typ '" + Cast<string>(e["Typ"])?.ToUpper() + "'")));
+                .Concat(SelectWhere(true, "LOWER(Typ) NOT IN ('b', 's', 'x')", keyField, "Typ").Select(e => new CheckError(e[keyField], "Unbekannter Typ '" + Cast<string>(e["Typ"])?.ToUpper() + "'")));
         }
 
         protected override BilanzpositionBase MigrateOne(IDictionary<string, object> data)

@@ -23,12 +23,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         protected override string TableName => "tblFinanzpositionsZuordnung";
 
         /// <summary>
-        /// Maps each enum member name to its value; the Inhalt column must match a name exactly,
-        /// since the lookup in MigrateOne is case-sensitive.
+        /// Maps each enum member name to its value; the lookup in MigrateOne ignores case, like the
+        /// SQL check of the Inhalt column.
         /// </summary>
         private static readonly IDictionary<string, Finanzpositionszuordnung.ZuordnungInhalt> zuordnungen = Enum.GetValues(typeof(Finanzpositionszuordnung.ZuordnungInhalt))
                     .OfType<Finanzpositionszuordnung.ZuordnungInhalt>()
-                    .ToDictionary(v => Enum.GetName(typeof(Finanzpositionszuordnung.ZuordnungInhalt), v), v => v);
+                    .ToDictionary(v => Enum.GetName(typeof(Finanzpositionszuordnung.ZuordnungInhalt), v), v => v, StringComparer.OrdinalIgnoreCase);
 
         public override IEnumerable<CheckError> GetErrors() =>
             InternalCheckReference("Kostenart", "KArtNr", "tblKostenarten")

@@ -193,7 +193,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 				"SELECT PN, Basis, Quartal " +
 				"FROM " + quartalTableName + " " +
 				"WHERE NOT EXISTS (" +
-					"SELECT 1 FROM " + quartalPersonaldatenTableName + " WHERE " + quartalTableName + ".Basis = " + quartalPersonaldatenTableName + ".Basis AND ISNULL(" + quartalTableName + ".Quartal, '') = ISNULL(" + quartalPersonaldatenTableName + ".Quartal, '')" +
+					"SELECT 1 FROM " + quartalPersonaldatenTableName + " WHERE " + quartalTableName + ".PN = " + quartalPersonaldatenTableName + ".PN AND " + quartalTableName + ".Basis = " + quartalPersonaldatenTableName + ".Basis AND ISNULL(" + quartalTableName + ".Quartal, '') = ISNULL(" + quartalPersonaldatenTableName + ".Quartal, '')" +
 				") " +
 				"GROUP BY PN, Basis, Quartal")
 				.Select(e => new CheckError(

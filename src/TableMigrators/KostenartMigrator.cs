@@ -56,7 +56,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                     .Concat(GetErrors(
                                 it =>
                                 $"Die Kombination von Bilanzposition und alternativer Bilanzposition ist ungültig, sie muss aus einer Aktiva- und Passiva-Bilanzposition oder zwei GuV-Bilanzpositionen bestehen.",
-                                "LOWER(Typ) = 'b' AND (" +
+                                "LOWER(Typ) = 'b' AND Finanzposition != '' AND (" +
                                 "(LEFT(Bilanzposition, 1) = '1' AND Finanzposition IS NOT NULL AND LEFT(Finanzposition, 1) != '2') OR " +
                                 "(LEFT(Bilanzposition, 1) = '2' AND Finanzposition IS NOT NULL AND LEFT(Finanzposition, 1) != '1') OR " +
                                 "(LEFT(Bilanzposition, 1) IN ('1', '2', '9') AND Finanzposition IS NOT NULL AND LEFT(Finanzposition, 1) NOT IN ('1', '2', '9')) OR " +
@@ -177,12 +177,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
                 try
                 {
-                    // The lookup failures caught below are InvalidOperationException, so they are
+                    // The lookup failures caught below are KeyNotFoundException, so they are
                     // rethrown with the Kostenart number added. Other exception types pass through
                     // unchanged.
                     kostenart.BilanzpositionId = Bilanzpositionen[Cast<string>(data["Bilanzposition"])].id;
                 }
-                catch (InvalidOperationException ex)
+                catch (KeyNotFoundException ex)
                 {
                     throw new InvalidOperationException($"Die in der Kostenart {kostenartBase.Nummer} angegebene Bilanzposition {data["Bilanzposition"]} wurde nicht gefunden.", ex);
                 }
@@ -194,7 +194,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                     // is not looked up.
                     kostenart.AlternativeBilanzpositionId = String.IsNullOrEmpty(finanzpositionNumber) ? (int?)null : Bilanzpositionen[finanzpositionNumber].id;
                 }
-                catch (InvalidOperationException ex)
+                catch (KeyNotFoundException ex)
                 {
                     throw new InvalidOperationException($"Die in der Kostenart {kostenartBase.Nummer} angegebene alternative Bilanzposition (Finanzposition) {data["Finanzposition"]} wurde nicht gefunden.", ex);
                 }
@@ -223,7 +223,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                             break;
                     }
                 }
-                catch (InvalidOperationException ex)
+                catch (Exception ex) when (ex is KeyNotFoundException || ex is ArgumentNullException)
                 {
                     throw new InvalidOperationException($"Die in der Kostenart {kostenartBase.Nummer} angegebene Saisonalisierung (Feld 'PlanVerteilung') {data["PlanVerteilung"]} wurde nicht gefunden.", ex);
                 }

@@ -75,9 +75,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 		private void LockObjects()
 		{
 			Dictionary<string, Kostenstelle> kostenstellen = Context.Set<Kostenstelle>().ToDictionary(k => k.Nummer);
-			foreach (IDictionary<string, object> locks in SelectWhere("Typ = 'B' AND (Gesperrt = 1 OR ZumBuchenGesperrt = 1)", KeyField, "Gesperrt", "ZumBuchenGesperrt"))
+			foreach (IDictionary<string, object> locks in SelectWhere("Typ IN ('B', 'X') AND (Gesperrt = 1 OR ZumBuchenGesperrt = 1)", KeyField, "Gesperrt", "ZumBuchenGesperrt"))
 			{
-				// Throws KeyNotFoundException if a locked row of type 'B' has no migrated
+				// Throws KeyNotFoundException if a locked row of type 'B' or 'X' has no migrated
 				// Kostenstelle.
 				Kostenstelle kostenstelle = kostenstellen[(string)locks[KeyField]];
 				kostenstelle.Planungssperre = Cast<bool>(locks["Gesperrt"], false);

@@ -95,7 +95,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                         return null;
                     return new[] { gf }.
                         Concat(geschäftsfelder.Values.Where(p => gf.Nummer.StartsWith(p.Nummer.TrimEnd('0')))).
-                        Where(g => !g.Aktuell);
+                        Where(g => !g.Aktuell).Distinct();
                 }).
                 Where(e => e.Value?.Any() == true);
 

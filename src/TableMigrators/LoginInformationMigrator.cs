@@ -89,9 +89,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 info.Username = username;
                 info.PersonId = person.Id;
                 this.LazyAdd(info, true);
-                progress.Report(current);
+                progress?.Report(current);
             }
-            progress.Report(1.0);
+            progress?.Report(1.0);
             this.LazyFinish(true);
         }
 

@@ -44,7 +44,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                     Sortierung = int.Parse(Cast<string>(row["Sortierung"])),
                     Verteilung = Convert.ToDecimal(Cast<double>(row["Verteilung"])),
                 };
-                progress.Report((++i) / some);
+                progress?.Report((++i) / some);
                 LazyAdd(category, true);
             }
             LazyFinish(true);

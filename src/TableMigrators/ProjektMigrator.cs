@@ -248,11 +248,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
             // deleted through the cluster cascade in PostMigrate.
             foreach (var child in parents.Values.Where(p => p.Aktuell && !string.IsNullOrEmpty(p.Parent))) {
                 var parent = child.Parent;
-                while (!string.IsNullOrEmpty(parent)) {
+                var visited = new HashSet<string>();
+                while (!string.IsNullOrEmpty(parent) && visited.Add(parent)) {
                     if (!parents.TryGetValue(parent, out var v)) break;
                     // One warning is yielded for each non-current ancestor, so a project can
-                    // receive several. The walk has no cycle guard and depends on
-                    // CheckEndlessReference having passed.
+                    // receive several. The walk stops at an ancestor seen before, so a cycle,
+                    // which CheckEndlessReference reports, ends it.
                     if (!v.Aktuell)
                         yield return new CheckError($"{child.Nummer} {child.Name}", "WARNUNG: Das Projekt wird bei der Migration als gelöscht markiert, da einer der übergeordneten Cluster (Summenprojekte) als gelöscht markiert (nicht aktuell) ist.");
                     parent = v.Parent;

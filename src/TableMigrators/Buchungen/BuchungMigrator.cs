@@ -70,7 +70,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         /// </summary>
         private IEnumerable<CheckError> GetEmptyString(string column)
         {
-            var result = SelectWhere($"{column} = ''");
+            var result = SelectWhere($"{WhereConditionPrefix}{column} = ''");
             foreach (var row in result)
             {
                 if (column == "ProjektNr")

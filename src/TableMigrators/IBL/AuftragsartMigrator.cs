@@ -61,15 +61,14 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
 
         protected override Auftragsart MigrateOne(IDictionary<string, object> data)
         {
-            // An indexer lookup throws KeyNotFoundException when no tblAnweisungsarten row shares
-            // this category, even though the WhereCondition guarantees that tblLeistungsarten does
-            // have one.
+            // The WhereCondition guarantees tblLeistungsarten rows for this category, but not
+            // tblAnweisungsarten rows; without them the category has no Anweisungsarten.
             var leistungsKategorieName = Cast<string>(data[stringKeyField]);
             // The cost type and cost centre lookups also throw when the numbers are missing from
             // the target, so KostenartMigrator and KostenstelleMigrator must run first.
             var model = new Auftragsart
             {
-                Anweisungsarten = Anweisungarten[leistungsKategorieName].Select(GetAnweisungsart).ToList(),
+                Anweisungsarten = (Anweisungarten.TryGetValue(leistungsKategorieName, out var anweisungsarten) ? anweisungsarten : Enumerable.Empty<IDictionary<string, object>>()).Select(GetAnweisungsart).ToList(),
                 KostenartId = Kostenarten[Cast<string>(data["KArtNr"])],
                 KostenstelleId = Kostenstellen[Cast<string>(data["KStNr"])],
                 Leistungsarten = Leistungarten[leistungsKategorieName].Select(GetLeistungsart).ToList(),

@@ -84,13 +84,13 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
 
         public override void MigrateTable(IProgress<double> progress = null)
         {
-            // Each key is joined once per distinct allocation type that uses it, so a key used by
-            // both a cost-centre and a cost-object allocation yields two groups and is migrated
-            // twice, once per target. Keys no allocation uses drop out of the join here, matching
-            // the notice from GetUnusedKeys.
+            // Each key is joined once per distinct target that its allocations use (type 1 cost
+            // centres, types 2 and 3 cost objects), so a key used by both a cost-centre and a
+            // cost-object allocation yields two groups and is migrated twice, once per target. Keys
+            // no allocation uses drop out of the join here, matching the notice from GetUnusedKeys.
             var groups = GetDatabaseRows(
                 @"SELECT tblSchlüssel.LfdNr, Art.UmlagenArt, tblSchlüssel.SchlüsselArt, tblSchlüssel.An, tblSchlüssel.Aufteilung, tblSchlüssel.Bemerkung, tblSchlüssel.ÄnderungsDatum, tblSchlüssel.ÄnderungsUser FROM tblSchlüssel
-                    JOIN (SELECT UmlagenArt, SchlüsselArt FROM tblUmlagenSchlüssel JOIN tblUmlagen ON tblUmlagen.UmlagenNr = tblUmlagenSchlüssel.UmlagenNr GROUP BY UmlagenArt, SchlüsselArt) Art ON Art.SchlüsselArt = tblSchlüssel.SchlüsselArt")
+                    JOIN (SELECT DISTINCT CASE WHEN UmlagenArt = 1 THEN 1 ELSE 2 END AS UmlagenArt, SchlüsselArt FROM tblUmlagenSchlüssel JOIN tblUmlagen ON tblUmlagen.UmlagenNr = tblUmlagenSchlüssel.UmlagenNr) Art ON Art.SchlüsselArt = tblSchlüssel.SchlüsselArt")
                 .GroupBy(r => new { Name = ConvertExtensions.To<string>(r["SchlüsselArt"]), Typ = ConvertExtensions.To<int>(r["UmlagenArt"]) == 1 ? Target.Kostenstelle : Target.Kostenträger });
 
             // groups is counted here and enumerated again in the loop below. The progress reported
