@@ -1,4 +1,3 @@
-using Telrovik.Tools.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

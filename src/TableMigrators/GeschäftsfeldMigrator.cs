@@ -6,7 +6,6 @@ using System.Linq;
 
 using Telrovik.DataModels.Base;
 using Telrovik.DataModels.Business;
-using Telrovik.DataModels.Staffs;
 
 namespace Telrovik.DataMigrationLayer.TableMigrators
 {

@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.Data.Entity;
-using Telrovik.CommonInfo;
-using Telrovik.DataAccessLayer.Nummernkreis;
 using Telrovik.DataModels.Base;
 using Telrovik.DataModels.Business;
 using Telrovik.DataModels.Controlling.Bilanz;
-using Telrovik.DataModels.Controlling.PlanungsAbstimmung.Personalplanung;
 using Telrovik.DataAccessLayer;
-using Telrovik.DataModels.Controlling.Bilanz.Zeitpunktrechnung;
-using Telrovik.DataModels.Controlling.PlanungsAbstimmung.DurchfuehrungPlanung;
 using Telrovik.DataModels.Permission;
 using static Telrovik.DataModels.Controlling.Bilanz.BilanzpositionBase;
 

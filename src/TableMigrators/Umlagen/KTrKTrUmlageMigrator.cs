@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Telrovik.DataMigrationLayer.CheckErrors;
 using Telrovik.DataModels.Business;
 using Telrovik.DataModels.Controlling.Umlage;
 

@@ -2,7 +2,6 @@ using Telrovik.DataModels;
 using Telrovik.DataModels.Business;
 using Telrovik.DataModels.Controlling;
 using Telrovik.DataModels.Controlling.Umlage;
-using Telrovik.DataModels.Management;
 using System;
 using System.Collections.Generic;
 using System.Data;
