@@ -35,7 +35,7 @@ namespace Telrovik.DataMigrationLayer
         private readonly IDictionary<Type, System.Collections.IList> lazyObjects = new Dictionary<Type, System.Collections.IList>();
         private readonly IList<object> newObjectsInSet = new List<object>();
         private readonly IDictionary<Type, int> rounds = new Dictionary<Type, int>();
-        private readonly IDictionary<string, object> environmentVariables = new Dictionary<string, object>();
+        private readonly IDictionary<string, object> lazyValues = new Dictionary<string, object>();
 
         protected CheckError GetError(IDictionary<string, object> data, string errorString)
         {
@@ -63,7 +63,7 @@ namespace Telrovik.DataMigrationLayer
         {
             // Objects are buffered per entity type and the buffer is handed to the context as one
             // AddRange, not one Add at a time.
-            var wasAdded = false;
+            var wasSaved = false;
             if (!lazyObjects.ContainsKey(typeof(T)))
             {
                 lazyObjects.Add(typeof(T), new List<T>());
@@ -87,13 +87,13 @@ namespace Telrovik.DataMigrationLayer
                 if (round++ % 20 == 0)
                 {
                     LazyFinish(detach);
-                    wasAdded = true;
+                    wasSaved = true;
                 }
                 rounds[typeof(T)] = round;
             }
             // True only when this call also saved the context, not when it merely moved objects
             // into the set.
-            return wasAdded;
+            return wasSaved;
         }
 
         /// <summary>
@@ -102,18 +102,18 @@ namespace Telrovik.DataMigrationLayer
         /// </summary>
         protected void LazyFinish(bool detach = true)
         {
-            foreach (var type in lazyObjects)
+            foreach (var buffer in lazyObjects)
             {
-                if (type.Value.Count <= 0)
+                if (buffer.Value.Count <= 0)
                 {
                     continue;
                 }
-                Context.Set(type.Key).AddRange(type.Value);
-                foreach (var newObj in type.Value)
+                Context.Set(buffer.Key).AddRange(buffer.Value);
+                foreach (var newObj in buffer.Value)
                 {
                     newObjectsInSet.Add(newObj);
                 }
-                lazyObjects[type.Key].Clear();
+                lazyObjects[buffer.Key].Clear();
             }
             ContextSave();
             // Without detaching, every migrated object stays in the change tracker.
@@ -136,9 +136,9 @@ namespace Telrovik.DataMigrationLayer
             }
             catch (System.Data.Entity.Validation.DbEntityValidationException exception)
             {
-                foreach (var ex in exception.EntityValidationErrors.Select(e => $"{e.Entry.Entity}\n    " + string.Join("\n    ", e.ValidationErrors.Select(f => $"    {f.PropertyName}: {f.ErrorMessage}"))))
+                foreach (var message in exception.EntityValidationErrors.Select(e => $"{e.Entry.Entity}\n    " + string.Join("\n    ", e.ValidationErrors.Select(f => $"    {f.PropertyName}: {f.ErrorMessage}"))))
                 {
-                    Console.WriteLine(ex);
+                    Console.WriteLine(message);
                 }
                 throw;
             }
@@ -171,12 +171,12 @@ namespace Telrovik.DataMigrationLayer
                     {
                         // Column names are looked up case-insensitively here, so row["typ"] and
                         // row["Typ"] find the same value.
-                        IDictionary<string, object> rows = new Dictionary<string, object>(StringComparer.CurrentCultureIgnoreCase);
+                        IDictionary<string, object> row = new Dictionary<string, object>(StringComparer.CurrentCultureIgnoreCase);
                         foreach (var field in columns)
                         {
-                            rows.Add(field, GetTrimmedColumn(reader[field]));
+                            row.Add(field, GetTrimmedColumn(reader[field]));
                         }
-                        yield return rows;
+                        yield return row;
                     }
                 }
             }
@@ -287,12 +287,12 @@ namespace Telrovik.DataMigrationLayer
                     {
                         // Unlike GetDatabaseRows, this dictionary uses the default comparer, so
                         // column names must match in case.
-                        IDictionary<string, object> rows = new Dictionary<string, object>();
+                        IDictionary<string, object> row = new Dictionary<string, object>();
                         foreach (var field in columns)
                         {
-                            rows.Add(field, GetTrimmedColumn(reader[field]));
+                            row.Add(field, GetTrimmedColumn(reader[field]));
                         }
-                        return rows;
+                        return row;
                     }
                     // Null means the query returned no row; only the first row is ever read.
                     return null;
@@ -353,11 +353,11 @@ namespace Telrovik.DataMigrationLayer
             if (anwenderToPN == null)
             {
                 anwenderToPN = new Dictionary<string, string>();
-                foreach (var s in GetDatabaseRows("SELECT Anwender, PN FROM tblHilfen"))
+                foreach (var row in GetDatabaseRows("SELECT Anwender, PN FROM tblHilfen"))
                 {
                     // Add throws if the same Anwender appears twice in tblHilfen. Lookups are
                     // case-sensitive.
-                    anwenderToPN.Add(s["Anwender"].ToString(), s["PN"].ToString());
+                    anwenderToPN.Add(row["Anwender"].ToString(), row["PN"].ToString());
                 }
             }
             if (anwenderToPN.ContainsKey(anwender))
@@ -521,7 +521,7 @@ namespace Telrovik.DataMigrationLayer
         /// </summary>
         protected IEnumerable<CheckError> CheckTypes(params string[] types)
         {
-            return GetErrors((rows) => $"Der Typ '{rows["Typ"].ToString().ToUpper()}' ist ungültig.",
+            return GetErrors((row) => $"Der Typ '{row["Typ"].ToString().ToUpper()}' ist ungültig.",
                 $"LOWER(Typ) NOT IN ({string.Join(", ", types.Select(t => "'" + t.ToLower().Replace("'", "''") + "'"))})",
                 "Typ");
         }
@@ -533,7 +533,7 @@ namespace Telrovik.DataMigrationLayer
         private IEnumerable<CheckError> CheckRequiredField(string column)
         {
             return SelectWhere($"ISNULL([{column}], '') {IsEmptyTextComparison}", GetKeyFields())
-                .Select(i => new CheckError(GetErrorKey(i),
+                .Select(row => new CheckError(GetErrorKey(row),
                     $"Das erforderliche Feld '{column}' ist leer.", null));
         }
 
@@ -830,11 +830,11 @@ namespace Telrovik.DataMigrationLayer
         /// </summary>
         protected TProp GetLazy<TProp>(Func<TProp> action, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
-            if (!environmentVariables.ContainsKey(propertyName))
+            if (!lazyValues.ContainsKey(propertyName))
             {
-                environmentVariables[propertyName] = action();
+                lazyValues[propertyName] = action();
             }
-            return (TProp)environmentVariables[propertyName];
+            return (TProp)lazyValues[propertyName];
         }
 
         protected static string ConvertIfNotRichText(string input)

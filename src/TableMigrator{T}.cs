@@ -64,7 +64,7 @@ namespace Telrovik.DataMigrationLayer
             var count = 0;
             // Source is enumerated twice, once to count and once to migrate, so the query runs
             // twice.
-            var all = Source.Count();
+            var total = Source.Count();
             foreach (var o in Source)
             {
                 if (progress != null)
@@ -72,7 +72,7 @@ namespace Telrovik.DataMigrationLayer
                     // Reports the fraction done before each record, e.g. 0, 0.25, 0.5, 0.75 for
                     // four rows, so 1.0 is reported separately at the end; with no rows only 1.0
                     // is reported.
-                    progress.Report(count++ / (double)all);
+                    progress.Report(count++ / (double)total);
                 }
                 MigrateAndAddOne(o);
             }

@@ -26,7 +26,7 @@ namespace Telrovik.DataMigrationLayer.Extensions
 		/// Expects "type number", for "Plan 3" this gives (Plan, 3); a missing or non-numeric
 		/// second part throws.
 		/// </summary>
-		public static (BasisType type, short month) GetBasis(this string input)
+		public static (BasisType type, short year) GetBasis(this string input)
 		{
 			var parts = input.Split(' ');
 			BasisType type;

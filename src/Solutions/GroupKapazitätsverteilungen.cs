@@ -25,11 +25,11 @@ namespace Telrovik.DataMigrationLayer.Solutions
 			// Materialized before the transaction opens, since the lazy reader uses the connection
 			// without a transaction and must be closed before the update and delete commands run
 			// on the same connection.
-			var @items = GetDuplicateItems(connection).ToArray();
+			var items = GetDuplicateItems(connection).ToArray();
 			var transaction = connection.BeginTransaction();
 			try
 			{
-				foreach (var item in @items)
+				foreach (var item in items)
 				{
 					// The kept row is the lowest LfdNr of its group and takes the summed
 					// Aufteilung, so splits of 0.3 and 0.2 become one row of 0.5.
