@@ -122,10 +122,10 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
       {
         // Not thread safe
         baseObjectCache = new Dictionary<string, T>();
-        foreach (var project in Context.Set<T>()
+        foreach (var baseObject in Context.Set<T>()
             .Include(e => e.AccessControlList))
         {
-          baseObjectCache.Add(project.Nummer, project);
+          baseObjectCache.Add(baseObject.Nummer, baseObject);
         }
       }
       if (!baseObjectCache.ContainsKey(number))

@@ -34,7 +34,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         {
             get
             {
-                return "tblKostenarten";
+                return KostenartMigrator.Table;
             }
         }
 
@@ -43,7 +43,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
             get
             {
                 // The five-digit base number that the base class uses for the root cost type.
-                return "00000";
+                return KostenartMigrator.BaseNumber;
             }
         }
 

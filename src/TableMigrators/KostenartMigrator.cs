@@ -62,7 +62,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
         public override void PostMigrate(IProgress<double> progress = null)
         {
-            var dict = Context.Set<Kontengruppe>().ToDictionary(k => k.Nummer, k => k.Id);
+            var kontengruppeIds = Context.Set<Kontengruppe>().ToDictionary(k => k.Nummer, k => k.Id);
             foreach (var kostenart in Context.Set<KostenartBase>())
             {
                 // Walks prefixes from longest to shortest, so the nearest group wins. Example: for
@@ -71,7 +71,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 // prefix keeps its ParentId unchanged.
                 for (var parentNumber = kostenart.Nummer.Remove(kostenart.Nummer.Length - 1); parentNumber.Length > 0; parentNumber = parentNumber.Remove(parentNumber.Length - 1))
                 {
-                    if (dict.TryGetValue(parentNumber, out var parentId))
+                    if (kontengruppeIds.TryGetValue(parentNumber, out var parentId))
                     {
                         kostenart.ParentId = parentId;
                         break;
@@ -279,8 +279,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
         protected override string RefEntityName => nameof(Kostenstelle);
         protected override string RefEntityKey => "KStNr";
-        protected override string RefEntityTable => "tblKostenstellen";
-        protected override string RefBaseNumber => "0000";
+        protected override string RefEntityTable => KostenstelleMigrator.Table;
+        protected override string RefBaseNumber => KostenstelleMigrator.BaseNumber;
         protected override string TableName => "tblBerechtigungKSt";
         /// <summary>
         /// Only permissions on bookable cost centers (Typ 'B') are migrated.

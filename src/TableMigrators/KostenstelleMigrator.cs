@@ -161,7 +161,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
 		private IEnumerable<CheckError> GetWithDeletedParents()
 		{
-			var kostenstelles = Select(KeyField, "KStName", "KStBereich", "Aktuell").Select(k => new
+			var kostenstellen = Select(KeyField, "KStName", "KStBereich", "Aktuell").Select(k => new
 			{
 				Nummer = k[KeyField].To<string>(),
 				Name = k["KStName"].To<string>(),
@@ -170,9 +170,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 			}).ToDictionary(k => k.Nummer);
 
 			// Only reports a warning; the inherited deletion itself happens in DeleteObjects.
-			return kostenstelles.Values.Where(k => !string.IsNullOrEmpty(k.Parent) && kostenstelles.TryGetValue(k.Parent, out var parent) && !parent.Aktuell).Select(
+			return kostenstellen.Values.Where(k => !string.IsNullOrEmpty(k.Parent) && kostenstellen.TryGetValue(k.Parent, out var parent) && !parent.Aktuell).Select(
 				k => new CheckError(
-					$"{k.Nummer} {k.Name}" + (kostenstelles.TryGetValue(k.Parent, out var parent) ? $" ({parent.Nummer} {parent.Name} ist als gelöscht markiert)" : ""),
+					$"{k.Nummer} {k.Name}" + (kostenstellen.TryGetValue(k.Parent, out var parent) ? $" ({parent.Nummer} {parent.Name} ist als gelöscht markiert)" : ""),
 					"WARNUNG: Der Geschäftsbereich (Summenkostenstelle) oder die Kostenstelle (bebuchbare Kostenstelle) wird bei der Migration als " +
 					"gelöscht markiert, da der darüberliegende Geschäftsbereich (Summenkostenstelle) als gelöscht markiert (nicht aktuell) ist."
 				)

@@ -17,12 +17,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 		}
 		protected override string RefEntityName { get => "Kostenträger"; }
 		protected override string RefEntityKey { get => "KTrNr"; }
-		protected override string RefEntityTable { get => "tblKostenträger"; }
+		protected override string RefEntityTable { get => KostenträgerMigrator.Table; }
 		/// <summary>
 		/// The six-digit all-object number for cost objects, as opposed to the four-digit one for
 		/// cost centres.
 		/// </summary>
-		protected override string RefBaseNumber { get => "000000"; }
+		protected override string RefBaseNumber { get => KostenträgerMigrator.BaseNumber; }
 		protected override string TableName { get => "tblBerechtigungKTr"; }
 		/// <summary>
 		/// Only permissions on bookable cost objects (type 'B') are migrated.

@@ -42,13 +42,13 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
             // This query is only composed here; it runs against the database when counted and
             // again when enumerated, after the first loop has set up lists that are still unsaved.
-            var otherGroup = Context.Set<Projekt>().Where(p => teamProjects.Contains(p.Nummer))
+            var teamProjectAcls = Context.Set<Projekt>().Where(p => teamProjects.Contains(p.Nummer))
                 .Select(p => new { p.Nummer, p.AccessControlList, p.VerantwortlicherId }).AsEnumerable()
                 .Select(p => new { p.Nummer, p.AccessControlList, Responsibles = new[] { p.VerantwortlicherId }.Where(i => i.HasValue).Select(i => i.Value) });
             var current = 0;
             // Each row and each team project reports one step, so progress stays below 1 and
             // reaches (total - 1) / total at the end.
-            var total = rows.Count() + otherGroup.Count();
+            var total = rows.Count() + teamProjectAcls.Count();
 
             foreach (var row in rows)
             {
@@ -62,12 +62,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 progress?.Report(current++ / (double)total);
             }
 
-            foreach (var group in otherGroup)
+            foreach (var teamProject in teamProjectAcls)
             {
                 // Reuses the list attached to the tracked project from the first loop; otherwise
                 // it creates one with persons only and no groups.
-                var acl = group.AccessControlList ?? (projects[group.Nummer].AccessControlList = new AccessControlList { Persons = new List<AccessListPerson>() });
-                foreach (var responsible in group.Responsibles)
+                var acl = teamProject.AccessControlList ?? (projects[teamProject.Nummer].AccessControlList = new AccessControlList { Persons = new List<AccessListPerson>() });
+                foreach (var responsible in teamProject.Responsibles)
                 {
                     // The responsible person may already have been added from the cost-centre
                     // rights; the right is then extended instead of added twice.
@@ -93,12 +93,11 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         {
             if (obj.AccessControlList == null)
             {
-                var acl = new AccessControlList
+                obj.AccessControlList = new AccessControlList
                 {
                     Persons = new List<AccessListPerson>(),
                     Groups = new List<AccessListGroup>()
                 };
-                obj.AccessControlList = acl;
 
                 // Only lists created here are detached after saving, to keep the context from
                 // tracking them for later migrators.

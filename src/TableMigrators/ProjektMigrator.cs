@@ -42,8 +42,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
             return CheckTypes()
                 .Concat(CheckReference<PersonMigrator>("Verantwortlicher", null, "Projektleiter", "Typ = 'B'"))
                 .Concat(CheckOptionalReference<PersonMigrator>("Stellvertreter", "Vertreter", false, "Typ = 'B'"))
-                .Concat(CheckOptionalBaseReference<KostenstelleMigrator>("Kostenstelle", "0000", "KSt"))
-                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000"))
+                .Concat(CheckOptionalBaseReference<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber, "KSt"))
+                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", KostenträgerMigrator.BaseNumber))
                 .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projektbereich", BaseNumber, "Projektbereich"))
                 .Concat(GetErrors<RemoveProjektBeginnEnde, RemoveLangzeitprojektFlag>(e => "Für ein Dauerprojekt darf kein Projektbeginn oder -ende angegeben sein.", this, "LOWER(Typ) = 'b' AND ISNULL(Langzeitprojekt, 0) != 0 AND (ProjektBeginn IS NOT NULL OR ProjektEnde IS NOT NULL)"))
                 .Concat(GetErrors<AddLangzeitprojektFlag>(e => "Für ein Projekt muss ein Projektbeginn und -ende angegeben sein, wenn es sich nicht um ein Langzeitprojekt handelt.", this, "LOWER(Typ) = 'b' AND ISNULL(Langzeitprojekt, 0) = 0 AND (ProjektBeginn IS NULL OR ProjektEnde IS NULL)"))
@@ -93,7 +93,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
 
                 var umlageKst = Cast<string>(data["UmlageKSt"]);
                 if (!string.IsNullOrEmpty(umlageKst))
-                    project.UmlageKostenstelleId = Kostenstelles[umlageKst];
+                    project.UmlageKostenstelleId = Kostenstellen[umlageKst];
 
                 project.Abhängigkeiten = data["Abhängigkeiten"].To<string>()?.ToRichText();
                 project.Besonderheiten = data["Besonderheiten"].To<string>()?.ToRichText();
@@ -104,17 +104,17 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
                     project.Stellvertreter = GetPersonByPN(data["Vertreter"]);
             }
 
-            var i = data["KSt"]?.ToString();
-            if (!string.IsNullOrEmpty(i))
-                projekt.KostenstelleId = Kostenstelles[i];
+            var kst = data["KSt"]?.ToString();
+            if (!string.IsNullOrEmpty(kst))
+                projekt.KostenstelleId = Kostenstellen[kst];
 
             projekt.Bemerkung = data["Bemerkung"].To<string>()?.ToRichText();
 
-            var p = Cast<string>(data["Projektart"]);
+            var projektart = Cast<string>(data["Projektart"]);
             // "000000" is treated as "no business field", in line with the base value used for
             // Kostenträger in GetErrors.
-            if (!string.IsNullOrEmpty(p) && p != "000000")
-                projekt.GeschäftsfeldId = Geschäftsfelders[p];
+            if (!string.IsNullOrEmpty(projektart) && projektart != GeschäftsfeldMigrator.BaseNumber)
+                projekt.GeschäftsfeldId = Geschäftsfelder[projektart];
 
             projekt.Themenfeld = Cast<string>(data["Themenfeld"]);
 
@@ -129,8 +129,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
         public override IEnumerable<IDictionary<string, object>> Source =>
              GetDatabaseRows($"SELECT {TableName}.*, tblLeistungstypen.LeistungstypName FROM {TableName} LEFT JOIN tblLeistungstypen ON {TableName}.Leistungstyp = tblLeistungstypen.LeistungstypNr WHERE {TableName}.{KeyField} != '{BaseNumber}'");
 
-        IDictionary<string, int> Kostenstelles => GetLazy(() => GetBaseObjects<KostenstelleBase>());
-        IDictionary<string, int> Geschäftsfelders => GetLazy(() => GetBaseObjects<Geschäftsfeld>());
+        IDictionary<string, int> Kostenstellen => GetLazy(() => GetBaseObjects<KostenstelleBase>());
+        IDictionary<string, int> Geschäftsfelder => GetLazy(() => GetBaseObjects<Geschäftsfeld>());
 
         /// <summary>
         /// Runs after every row is migrated, because parents, deletion and completion refer to
@@ -204,9 +204,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
         /// second time means there is a cycle. Example: A→B, B→A gives an error starting at A.
         /// </summary>
         IEnumerable<CheckError> CheckEndlessReference() {
-            var rs = Select(KeyField, "Projektbereich");
             var parentDictionary = new Dictionary<string, string>();
-            foreach (var row in rs) {
+            foreach (var row in Select(KeyField, "Projektbereich")) {
                 var projektNr = row[KeyField].To<string>();
                 var clusterNr = row["Projektbereich"].To<string>();
                 // Add throws on a duplicate project number, which aborts all the checks.
@@ -214,18 +213,18 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
             }
 
             foreach (var projektNr in parentDictionary.Keys) {
-                var hs = new HashSet<string>();
+                var seenParents = new HashSet<string>();
                 var prNr = projektNr;
                 while (prNr != null) {
                     // A parent that is not itself a key ends the chain. Null parents also end
                     // here, because TryGetValue with a null key throws, so this relies on null
                     // never being looked up.
                     if (!parentDictionary.TryGetValue(prNr, out var parent)) break;
-                    if (hs.Contains(parent)) {
+                    if (seenParents.Contains(parent)) {
                         yield return new CheckError(projektNr, $"Ab Projekt {prNr} beginnt eine Endlosreferenz bzgl. der Elternobjekte");
                         break;
                     }
-                    hs.Add(parent);
+                    seenParents.Add(parent);
                     prNr = parent;
                 }
             }
@@ -240,23 +239,23 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
         }
 
         IEnumerable<CheckError> GetWithDeletedParents() {
-            var parents = Select(KeyField, "ProjektName", "Aktuell", "Projektbereich")
+            var projekte = Select(KeyField, "ProjektName", "Aktuell", "Projektbereich")
                 .Select(e => new { Nummer = e[KeyField].To<string>(), Name = e["ProjektName"].To<string>(), Aktuell = e["Aktuell"].To<bool>(), Parent = e["ProjektBereich"].To<string>() })
                 .ToDictionary(p => p.Nummer);
 
             // Only projects that are still current are checked, because they would silently become
             // deleted through the cluster cascade in PostMigrate.
-            foreach (var child in parents.Values.Where(p => p.Aktuell && !string.IsNullOrEmpty(p.Parent))) {
+            foreach (var child in projekte.Values.Where(p => p.Aktuell && !string.IsNullOrEmpty(p.Parent))) {
                 var parent = child.Parent;
                 var visited = new HashSet<string>();
                 while (!string.IsNullOrEmpty(parent) && visited.Add(parent)) {
-                    if (!parents.TryGetValue(parent, out var v)) break;
+                    if (!projekte.TryGetValue(parent, out var ancestor)) break;
                     // One warning is yielded for each non-current ancestor, so a project can
                     // receive several. The walk stops at an ancestor seen before, so a cycle,
                     // which CheckEndlessReference reports, ends it.
-                    if (!v.Aktuell)
+                    if (!ancestor.Aktuell)
                         yield return new CheckError($"{child.Nummer} {child.Name}", "WARNUNG: Das Projekt wird bei der Migration als gelöscht markiert, da einer der übergeordneten Cluster (Summenprojekte) als gelöscht markiert (nicht aktuell) ist.");
-                    parent = v.Parent;
+                    parent = ancestor.Parent;
                 }
             }
         }
