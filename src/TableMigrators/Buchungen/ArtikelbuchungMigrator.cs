@@ -29,10 +29,10 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
             // The base checks are not reused here; article rows are checked for their own set of
             // references.
             return GetUnbebuchbare()
-                .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", "00000"))
-                .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", "0000"))
-                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", allowEmpty: false))
-                .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", allowEmpty: false))
+                .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber))
+                .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber))
+                .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", KostenträgerMigrator.BaseNumber, allowEmpty: false))
+                .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", ProjektMigrator.BaseNumber, allowEmpty: false))
                 .Concat(CheckReference<ArtikelMigrator>("Artikel"))
                 .Concat(GetInvalidPeriode())
                 .Concat(GetOutsideProjectTerm())
@@ -44,7 +44,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         {
             // Maps each source key to its new posting so reversals can find the Id of their
             // original.
-            Dictionary<int, T> ps = new Dictionary<int, T>();
+            Dictionary<int, T> buchungen = new Dictionary<int, T>();
 
             var artikel = Context.Set<Artikel>().ToDictionary(a => a.Nummer, a => a.Id);
             var kostenarten = Context.Set<Kostenart>().ToDictionary(k => k.Nummer, k => k.Id);
@@ -84,21 +84,21 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
             var numItems = Convert.ToDouble(SelectWhere(WhereCondition, "COUNT(*) AS count").Single()["count"]);
 
             // Originals are written first so their Ids exist once the reversals are migrated.
-            string sqlStatement = whereCondition;
+            string firstPassCondition = whereCondition;
             if (CanStorno)
             {
                 // If the prefix is empty, this condition starts with "AND" and the SQL is invalid.
-                sqlStatement += " AND StornoVon IS NULL";
+                firstPassCondition += " AND StornoVon IS NULL";
             }
 
             using (Context.AsUntracked())
             {
-                foreach (var data in SelectWhere(sqlStatement))
+                foreach (var data in SelectWhere(firstPassCondition))
                 {
                     T p = GetNewBuchung(data);
 
                     // Add throws if a source key appears twice.
-                    ps.Add((int)data[KeyField], p);
+                    buchungen.Add((int)data[KeyField], p);
                     LazyAdd(p, detach: false);
 
                     progress?.Report(++count / numItems);
@@ -120,7 +120,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                         // The original's Id is read only after LazyFinish, so it is expected to be
                         // assigned by then. A reversal whose original was not migrated throws
                         // here.
-                        int originalBuchungId = ps[stornoVon].Id;
+                        int originalBuchungId = buchungen[stornoVon].Id;
 
                         p.StorniertId = originalBuchungId;
                         LazyAdd(p, detach: true);
@@ -132,7 +132,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 }
             }
 
-            ps.Clear();
+            buchungen.Clear();
         }
 
         /// <summary>

@@ -53,10 +53,10 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
         /// </summary>
         public override IEnumerable<CheckError> GetErrors() => GetUnbebuchbare()
                                                                .Concat(CheckRequiredField<EmptyBuchungstext>("Text"))
-                                                               .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", "00000", "KArtNr"))
-                                                               .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", "0000", "KStNr"))
-                                                               .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", "000000", allowEmpty: true))
-                                                               .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", "000", allowEmpty: true))
+                                                               .Concat(CheckBaseReference<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber, "KArtNr"))
+                                                               .Concat(CheckBaseReference<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber, "KStNr"))
+                                                               .Concat(CheckOptionalBaseReference<KostenträgerMigrator>("Kostenträger", KostenträgerMigrator.BaseNumber, allowEmpty: true))
+                                                               .Concat(CheckOptionalBaseReference<ProjektMigrator>("Projekt", ProjektMigrator.BaseNumber, allowEmpty: true))
                                                                .Concat(CheckNBFinanzRange())
                                                                .Concat(GetInvalidPeriode())
                                                                .Concat(GetOutsideProjectTerm())
@@ -178,11 +178,11 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
                 // For depth 2 this joins _0 to _1 to _2 along StornoVon, following the chain two
                 // steps back.
                 var join = string.Join(" ", Enumerable.Range(1, depth).Select(i => $"JOIN {TableName} _{i} ON _{i - 1}.StornoVon = _{i}.{KeyField}"));
-                var tableAlias = string.Join(" AND ", Enumerable.Range(1, depth).Select(i => $"_{i}.StornoVon IS NOT NULL"));
-                if (string.IsNullOrWhiteSpace(tableAlias)) tableAlias = "1 = 1";
+                var chainCondition = string.Join(" AND ", Enumerable.Range(1, depth).Select(i => $"_{i}.StornoVon IS NOT NULL"));
+                if (string.IsNullOrWhiteSpace(chainCondition)) chainCondition = "1 = 1";
                 // Selects bookings whose chain reaches a booking that cancels nothing after
                 // exactly depth steps, i.e. the cancellations one level above the last pass.
-                var sql = $"SELECT _0.* FROM (SELECT * FROM {TableName} WHERE {WhereConditionPrefix} StornoVon IS NOT NULL) _0 {join} WHERE {tableAlias} AND NOT EXISTS (SELECT * FROM {TableName} ref WHERE ref.{KeyField} = _{depth}.StornoVon AND ref.StornoVon IS NOT NULL)";
+                var sql = $"SELECT _0.* FROM (SELECT * FROM {TableName} WHERE {WhereConditionPrefix} StornoVon IS NOT NULL) _0 {join} WHERE {chainCondition} AND NOT EXISTS (SELECT * FROM {TableName} ref WHERE ref.{KeyField} = _{depth}.StornoVon AND ref.StornoVon IS NOT NULL)";
                 var data = GetDatabaseRows(sql);
                 // The loop ends after the first depth that returns no rows.
                 anyMore = data.Any();
@@ -270,7 +270,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Buchungen
             return planstand;
         }
 
-        protected IEnumerable<CheckError> GetUnbebuchbare() => GetUnbebuchbare("Kostenart", "tblKostenarten", "KArtNr").Concat(GetUnbebuchbare("Kostenstelle", "tblKostenstellen", "KStNr")).Concat(GetUnbebuchbare("Kostenträger", "tblKostenträger", "KTrNr")).Concat(GetUnbebuchbare("Projekt", "tblProjekte", "ProjektNr"));
+        protected IEnumerable<CheckError> GetUnbebuchbare() => GetUnbebuchbare("Kostenart", KostenartMigrator.Table, "KArtNr").Concat(GetUnbebuchbare("Kostenstelle", KostenstelleMigrator.Table, "KStNr")).Concat(GetUnbebuchbare("Kostenträger", KostenträgerMigrator.Table, "KTrNr")).Concat(GetUnbebuchbare("Projekt", ProjektMigrator.Table, "ProjektNr"));
         /// <summary>
         /// A master record whose Typ is not 'B' cannot take bookings.
         /// </summary>

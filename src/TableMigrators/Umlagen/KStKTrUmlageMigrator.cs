@@ -26,8 +26,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
             // Source cost centre and target cost type must exist and be bookable; the base numbers
             // "0000" and "00000" are passed to these checks as well.
             return base.GetErrors()
-                .Concat(CheckBaseReferenceBebuchbar<KostenartMigrator>("Zielkostenart", "00000", "Zielkostenart"))
-                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Quellkostenstelle", "0000", "Quellkostenstelle"));
+                .Concat(CheckBaseReferenceBebuchbar<KostenartMigrator>("Zielkostenart", KostenartMigrator.BaseNumber, "Zielkostenart"))
+                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Quellkostenstelle", KostenstelleMigrator.BaseNumber, "Quellkostenstelle"));
         }
 
         public override void ApplyValues(KStKTrUmlage obj, IDictionary<string, object> data)

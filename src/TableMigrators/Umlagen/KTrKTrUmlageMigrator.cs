@@ -30,7 +30,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
         public override IEnumerable<CheckError> GetErrors()
         {
             return base.GetErrors()
-                .Concat(CheckBaseReferenceBebuchbar<KostenträgerMigrator>("Quellkostenträger", "000000", "Quellkostenträger"))
+                .Concat(CheckBaseReferenceBebuchbar<KostenträgerMigrator>("Quellkostenträger", KostenträgerMigrator.BaseNumber, "Quellkostenträger"))
                 .Concat(GetInvalidKostenträgers())
                 .Concat(GetSourceTargetDuplicates());
         }

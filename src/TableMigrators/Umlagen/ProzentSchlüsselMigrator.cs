@@ -27,13 +27,13 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
             // Each row needs exactly one target: either a cost centre or a cost object, but not
             // both and not neither.
             return
-                CheckOptionalBaseReference<KostenstelleMigrator>("Quelle (Kostenstelle)", "0000", "VonKSt", false)
+                CheckOptionalBaseReference<KostenstelleMigrator>("Quelle (Kostenstelle)", KostenstelleMigrator.BaseNumber, "VonKSt", false)
                     .Concat(
-                        CheckOptionalBaseReference<KostenträgerMigrator>("Quelle (Kostenträger)", "000000", "VonKTr", false))
+                        CheckOptionalBaseReference<KostenträgerMigrator>("Quelle (Kostenträger)", KostenträgerMigrator.BaseNumber, "VonKTr", false))
                     .Concat(
-                        CheckOptionalBaseReference<KostenstelleMigrator>("Ziel (Kostenstelle)", "0000", "AnKSt", false))
+                        CheckOptionalBaseReference<KostenstelleMigrator>("Ziel (Kostenstelle)", KostenstelleMigrator.BaseNumber, "AnKSt", false))
                     .Concat(
-                        CheckOptionalBaseReference<KostenträgerMigrator>("Ziel (Kostenträger)", "000000", "AnKTr", false))
+                        CheckOptionalBaseReference<KostenträgerMigrator>("Ziel (Kostenträger)", KostenträgerMigrator.BaseNumber, "AnKTr", false))
                     .Concat(
                         GetErrors(_ => "Es wurde weder eine Kostenstelle noch ein Kostenträger als Ziel angegeben.",
                             "SchlüsselArt = '%' AND AnKSt IS NULL AND AnKTr IS NULL"))
@@ -96,8 +96,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
                 });
             // A double, so that the progress division below gives fractions instead of integer 0
             // or 1.
-            double count = values.Count();
-            var amount = 0;
+            double total = values.Count();
+            var processed = 0;
             foreach (var grp in values)
             {
                 Verteilungsschlüssel schlüssel;
@@ -169,7 +169,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
                     }
                 }
 
-                progress?.Report(++amount / count);
+                progress?.Report(++processed / total);
             }
 
             // Flushes the adds that LazyAdd has queued; without it, the last keys are not saved.

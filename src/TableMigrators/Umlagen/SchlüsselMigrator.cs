@@ -58,8 +58,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
                     SELECT KTrNr FROM tblKostenträger WHERE KTrNr = tblSchlüssel.An AND LOWER(Typ) = 'b' AND Aktuell = 1 AND KTrNr != @kTrAll
                 ))
             GROUP BY UmlagenArt, tblSchlüssel.SchlüsselArt, tblSchlüssel.An", 
-                ("@kStAll", SqlDbType.VarChar, "0000"),
-                ("@kTrAll", SqlDbType.VarChar, "000000"))
+                ("@kStAll", SqlDbType.VarChar, KostenstelleMigrator.BaseNumber),
+                ("@kTrAll", SqlDbType.VarChar, KostenträgerMigrator.BaseNumber))
                     .Select(e => new
                     {
                         Target = ConvertExtensions.To<int>(e["UmlagenArt"]) == 1 ? Target.Kostenstelle : Target.Kostenträger,

@@ -247,7 +247,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen {
                 "SELECT KArtNr " +
                 "FROM tblKostenarten " +
                 "WHERE Aktuell = 1 AND LOWER(Typ) = 'b' AND KArtNr != @all AND KArtNr >= @from AND KArtNr <= @to",
-                ("@all", SqlDbType.NVarChar, "00000"),
+                ("@all", SqlDbType.NVarChar, KostenartMigrator.BaseNumber),
                 ("@from", SqlDbType.NVarChar, from),
                 ("@to", SqlDbType.NVarChar, to)
             ).Select(r => r["KArtNr"].To<string>()).Select(n => Kostenarts[n]);
