@@ -29,9 +29,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         /// </summary>
         public override IEnumerable<CheckError> GetErrors()
         {
-            return base.CheckBaseReferenceWhere<KostenartMigrator>("Typ='B'", "Kostenart", "00000")
-                .Concat(base.CheckBaseReferenceWhere<KostenstelleMigrator>("Typ='B'", "Kostenstelle", "0000"))
-                .Concat(base.CheckOptionalBaseReferenceWhere<KostenträgerMigrator>("Typ='B'", "Kostenträger", "000000"))
+            return base.CheckBaseReferenceWhere<KostenartMigrator>("Typ='B'", "Kostenart", KostenartMigrator.BaseNumber)
+                .Concat(base.CheckBaseReferenceWhere<KostenstelleMigrator>("Typ='B'", "Kostenstelle", KostenstelleMigrator.BaseNumber))
+                .Concat(base.CheckOptionalBaseReferenceWhere<KostenträgerMigrator>("Typ='B'", "Kostenträger", KostenträgerMigrator.BaseNumber))
                 .Concat(base.CheckReference<SteuerschlüsselMigrator>("Steuerschlüssel"))
                 .Concat(GetInvalidRelevanz());
         }
@@ -67,11 +67,11 @@ WHERE (KTrRelevanz = 0 AND ISNULL(a.KTrNr, '') != '')
                 throw new ArgumentOutOfRangeException(KeyField, $"The value of {KeyField} is null or empty.");
 
             string kostenartNummer = Cast<string>(data["KArtNr"]);
-            (int KostenartId, Kostenträgerrelevanz KostenträgerRelevanz) = Kostenarten[kostenartNummer];
+            (int kostenartId, Kostenträgerrelevanz kostenträgerrelevanz) = Kostenarten[kostenartNummer];
             string kostenträgerNummer = Cast<string>(data["KTrNr"]);
-            if (KostenträgerRelevanz == Kostenträgerrelevanz.Required && string.IsNullOrEmpty(kostenträgerNummer))
+            if (kostenträgerrelevanz == Kostenträgerrelevanz.Required && string.IsNullOrEmpty(kostenträgerNummer))
                 throw new InvalidOperationException($"Die Kostenart '{kostenartNummer}' hat eine erforderliche Kostenträgerrelevanz, für den Artikel '{nummer}' ist jedoch kein Kostenträger definiert.");
-            if (KostenträgerRelevanz == Kostenträgerrelevanz.NotPossible && !string.IsNullOrEmpty(kostenträgerNummer))
+            if (kostenträgerrelevanz == Kostenträgerrelevanz.NotPossible && !string.IsNullOrEmpty(kostenträgerNummer))
                 throw new InvalidOperationException($"Die Kostenart '{kostenartNummer}' hat keine Kostenträgerrelevanz, für den Artikel '{nummer}' ist jedoch ein Kostenträger definiert.");
 
             var artikel = new Artikel
@@ -82,7 +82,7 @@ WHERE (KTrRelevanz = 0 AND ISNULL(a.KTrNr, '') != '')
                 Beschreibung = data["Bemerkung"].To<string>()?.ToRichText(),
                 Gebührenpflichtig = Cast<bool>(data["Gebühr"]),
                 Preis = Cast<decimal>(data["Preis"]),
-                KostenartId = KostenartId,
+                KostenartId = kostenartId,
                 KostenstelleId = Kostenstellen[Cast<string>(data["KStNr"])],
                 KostenträgerId = kostenträgerNummer == null ? (int?)null : Kostenträger[kostenträgerNummer],
                 SteuerschlüsselId = Steuerschlüssel[(int)data["Steuerschlüssel"]]

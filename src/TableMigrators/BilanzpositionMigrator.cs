@@ -77,10 +77,10 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                 .Set<BilanzpositionBase>()
                 .ToDictionary(e => e.Nummer, e => e.Id);
             // Throws if no position numbered 4 was migrated; 5 and 6 must exist too.
-            var _4id = ids["4"];
+            var position4Id = ids["4"];
             SetParentsByNumber<BilanzpositionBase, Bilanzpositionsebene>(bilanzposition =>
             {
-                if (footerNumbers.Contains(bilanzposition.Nummer) || bilanzposition.ParentId == _4id)
+                if (footerNumbers.Contains(bilanzposition.Nummer) || bilanzposition.ParentId == position4Id)
                 {
                     bilanzposition.HasFooterSum = true;
                 }

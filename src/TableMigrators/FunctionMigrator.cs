@@ -76,11 +76,11 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         private static IDictionary<string, Function[]> GetMappings()
         {
             var functionMappings = new Dictionary<string, Function[]>();
-            void fv(string oldTelrovikFunctionName, Function[] newTelrovikNames)
+            void fv(string oldTelrovikFunctionName, Function[] newTelrovikFunctions)
             {
                 // Dictionary.Add throws on a name added twice, including names differing only in
                 // case.
-                functionMappings.Add(oldTelrovikFunctionName.ToLower(), newTelrovikNames);
+                functionMappings.Add(oldTelrovikFunctionName.ToLower(), newTelrovikFunctions);
             }
             fv("Administration", new[] { Administration });
             fv("Berichtswesen", new Function[] { });

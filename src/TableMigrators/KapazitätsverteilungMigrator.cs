@@ -54,9 +54,9 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 		{
 			string baseQuery = "(" + BaseQuery + ")";
 			return CheckReference<PersonMigrator>("Person", baseQuery)
-				.Concat(CheckReference("Kostenstelle", "tblKostenstellen", "KStNr", false, "Typ='B' OR Typ='X'", "0000"))
-				.Concat(CheckReference("Kostenträger", "tblKostenträger", "KTrNr", true, "Typ='B'", "000000"))
-				.Concat(CheckReference("Projekt", "tblProjekte", "ProjektNr", true, "Typ='B'", "000"))
+				.Concat(CheckReference("Kostenstelle", "tblKostenstellen", "KStNr", false, "Typ='B' OR Typ='X'", KostenstelleMigrator.BaseNumber))
+				.Concat(CheckReference("Kostenträger", "tblKostenträger", "KTrNr", true, "Typ='B'", KostenträgerMigrator.BaseNumber))
+				.Concat(CheckReference("Projekt", "tblProjekte", "ProjektNr", true, "Typ='B'", ProjektMigrator.BaseNumber))
 				.Concat(GetMultipleBase())
 				.Concat(GetTooMuch())
 				.Concat(GetWithoutTeilzeit())
@@ -222,7 +222,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
 		public override void MigrateTable(IProgress<double> progress = null)
 		{
-			var optionalPersons = Context.Set<Person>().ToDictionary(p => p.PN);
+			var persons = Context.Set<Person>().ToDictionary(p => p.PN);
 			var rows = GetDatabaseRows(BaseQuery);
 			var count = (double)rows.Count();
 			var progCounter = 0;
@@ -233,7 +233,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
 			// The dictionary indexer throws if a PN has no migrated Person; the Person check in
 			// GetErrors reports such rows first.
-			var groups = rows.GroupBy(v => optionalPersons[v["PN"].To<string>()]);
+			var groups = rows.GroupBy(v => persons[v["PN"].To<string>()]);
 
 			// Fallback when no quarter staff data exist: the current Teilzeit is used for every
 			// basis and quarter.
@@ -355,7 +355,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 		{
 			if (!HasQuartalPersonaldaten)
 				return null;
-			var teilzeitenQuartale = GetDatabaseRows($"SELECT PN, Teilzeit, Basis, Quartal FROM {quartalPersonaldatenTableName}")
+			return GetDatabaseRows($"SELECT PN, Teilzeit, Basis, Quartal FROM {quartalPersonaldatenTableName}")
 				.Select(e => new {
 					PN = e["PN"].To<string>(),
 					Basis = e["Basis"].To<string>().GetBasis(),
@@ -364,7 +364,6 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 				})
 				.GroupBy(e => e.PN)
 				.ToDictionary(e => e.Key, e => e.ToDictionary(f => (f.Basis.Item1, f.Basis.Item2, f.Quartal), f => (decimal)f.Teilzeit));
-			return teilzeitenQuartale;
 		}
 
 		/// <summary>

@@ -61,16 +61,16 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
 
         public override void MigrateTable(IProgress<double> progress = null)
         {
-            var login = Select(new string[] { KeyField, "PN" })
+            var logins = Select(new string[] { KeyField, "PN" })
                 .Select(h => (Anwender: Cast<string>(h["Anwender"]), PN: Cast<string>(h["PN"])));
             // Row count as double so the progress fraction is not integer division.
-            double some = login.Count();
+            double total = logins.Count();
             var i = 0;
-            foreach (var (username, pn) in login)
+            foreach (var (username, pn) in logins)
             {
                 // Progress uses the value before increment, so it runs from 0 up to (n-1)/n; 1.0
                 // is reported after the loop.
-                var current = i++ / some;
+                var current = i++ / total;
                 var person = this.Persons[pn];
                 LoginInformation info;
                 // Names containing a backslash get a login without a password; only the others get

@@ -27,7 +27,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         {
             return
                 GetUnbebuchbareKostenstellen().
-                Concat(CheckBaseReference<KostenstelleMigrator>("Abteilung", "0000", "Abteilung")).
+                Concat(CheckBaseReference<KostenstelleMigrator>("Abteilung", KostenstelleMigrator.BaseNumber, "Abteilung")).
                 Concat(CheckReference<PersonalkategorieMigrator>("Kategorie", null, nameof(Person.PersonalkategorieId))).
                 Concat(CheckRequiredFields("Vorname", "Name")).
                 Concat(CheckPeopleEquality());

@@ -34,7 +34,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         public override void MigrateTable(IProgress<double> progress = null)
         {
             var categories = Select();
-            double some = categories.Count();
+            double total = categories.Count();
             var i = 0;
             foreach (var row in categories)
             {
@@ -44,7 +44,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
                     Sortierung = int.Parse(Cast<string>(row["Sortierung"])),
                     Verteilung = Convert.ToDecimal(Cast<double>(row["Verteilung"])),
                 };
-                progress?.Report((++i) / some);
+                progress?.Report((++i) / total);
                 LazyAdd(category, true);
             }
             LazyFinish(true);

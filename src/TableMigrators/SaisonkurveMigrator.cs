@@ -27,12 +27,12 @@ namespace Telrovik.DataMigrationLayer.TableMigrators {
         /// </summary>
         public override IEnumerable<CheckError> GetErrors() {
             // Die Verteilung aller Saisonkurven soll zusammen 100% betragen.
-            var errors1 = GetDatabaseRows("SELECT [Bezeichnung], SUM([Verteilung]) AS 'Verteilung' FROM tblSaisonkurven GROUP BY [Bezeichnung] HAVING SUM([Verteilung]) < 100")
+            var sumTooLowErrors = GetDatabaseRows("SELECT [Bezeichnung], SUM([Verteilung]) AS 'Verteilung' FROM tblSaisonkurven GROUP BY [Bezeichnung] HAVING SUM([Verteilung]) < 100")
                 .Select(row => GetError(row, $"Die Summe aller Verteilungen ergibt nur {row["Verteilung"]:F2}% statt der erforderlichen 100%."));
             // Die Verteilung ist zwar möglich, die Saisonkurve ist aber trotzdem falsch.
-            var errors2 = GetDatabaseRows("SELECT [Bezeichnung], SUM([Verteilung]) AS 'Verteilung' FROM tblSaisonkurven GROUP BY [Bezeichnung] HAVING SUM([Verteilung]) > 100")
+            var sumTooHighErrors = GetDatabaseRows("SELECT [Bezeichnung], SUM([Verteilung]) AS 'Verteilung' FROM tblSaisonkurven GROUP BY [Bezeichnung] HAVING SUM([Verteilung]) > 100")
                 .Select(row => GetError(row, $"Die Summe aller Verteilungen ergibt mehr als 100%."));
-            return errors1.Concat(errors2);
+            return sumTooLowErrors.Concat(sumTooHighErrors);
         }
 
         public override void PostMigrate(IProgress<double> progress = null) {

@@ -34,8 +34,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
 
         public override IEnumerable<CheckError> GetErrors()
         {
-            return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", "00000")
-                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", "0000"))
+            return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber)
+                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber))
                 .Concat(GetDuplicateNames());;
         }
 
@@ -106,10 +106,10 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
         /// </summary>
         public override void PostMigrate(IProgress<double> progress = null)
         {
-            var deletedOneNames = SelectWhere("Aktuell = 0", stringKeyField).Select(data => Cast<string>(data[stringKeyField]));
+            var deletedNames = SelectWhere("Aktuell = 0", stringKeyField).Select(data => Cast<string>(data[stringKeyField]));
             // Matching is by name only, so a name shared by an active and an inactive row would
             // also mark the active one as deleted.
-            foreach (var auftragsart in Context.Set<Auftragsart>().Where(a => deletedOneNames.Contains(a.Name)))
+            foreach (var auftragsart in Context.Set<Auftragsart>().Where(a => deletedNames.Contains(a.Name)))
             {
                 auftragsart.DeletedAt = auftragsart.ModifiedAt;
                 auftragsart.DeletedBy = auftragsart.ModifiedBy;

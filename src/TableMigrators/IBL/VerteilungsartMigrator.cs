@@ -32,8 +32,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
 
         public override IEnumerable<CheckError> GetErrors()
         {
-            return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", "00000")
-                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", "0000"))
+            return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber)
+                .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber))
                 .Concat(GetDuplicateNames()); ;
         }
 
@@ -70,8 +70,8 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
         /// </summary>
         public override void PostMigrate(IProgress<double> progress = null)
         {
-            var deletedOneNames = SelectWhere("Aktuell = 0", "Leistungskategorie").Select(data => Cast<string>(data["Leistungskategorie"]));
-            foreach (var verteilungsart in Context.Set<Verteilungsart>().Where(a => deletedOneNames.Contains(a.Name)))
+            var deletedNames = SelectWhere("Aktuell = 0", "Leistungskategorie").Select(data => Cast<string>(data["Leistungskategorie"]));
+            foreach (var verteilungsart in Context.Set<Verteilungsart>().Where(a => deletedNames.Contains(a.Name)))
             {
                 verteilungsart.DeletedAt = verteilungsart.ModifiedAt;
                 verteilungsart.DeletedBy = verteilungsart.ModifiedBy;
