@@ -76,50 +76,50 @@ namespace Telrovik.DataMigrationLayer.TableMigrators
         private static IDictionary<string, Function[]> GetMappings()
         {
             var functionMappings = new Dictionary<string, Function[]>();
-            void fv(string oldTelrovikFunctionName, Function[] newTelrovikFunctions)
+            void map(string oldTelrovikFunctionName, Function[] newTelrovikFunctions)
             {
                 // Dictionary.Add throws on a name added twice, including names differing only in
                 // case.
                 functionMappings.Add(oldTelrovikFunctionName.ToLower(), newTelrovikFunctions);
             }
-            fv("Administration", new[] { Administration });
-            fv("Berichtswesen", new Function[] { });
-            fv("Bestellgenehmigung", new Function[] { });
-            fv("Bestellung", new Function[] { });
-            fv("Bilanz", new[] { ControllingFunctions.Bilanz });
-            fv("Controlling", new[] { Functions.Controlling });
-            fv("Controllingmanager", new[] { StammdatenBearbeiten });
-            fv("Facility Management", new Function[] { });
-            fv("Facilitymanager", new[] { Administration });
-            fv("Finanzplanung", new[] { ControllingFunctions.FinanzcontrollingFunctions.MittelfristigePläne });
-            fv("FM", new Function[] { });
-            fv("IBL", new[] { ControllingFunctions.IBL });
-            fv("Inventar", new Function[] { });
-            fv("Kalender", new Function[] { });
-            fv("Kennzahlen", new Function[] { });
-            fv("Kennzahlenmanager", new[] { Administration });
-            fv("Leistungsanalyse", new Function[] { });
-            fv("Personal", new[] { Personalverwaltung });
-            fv("Planung", new[] { ControllingFunctions.Finanzcontrolling });
-            fv("Projekt Management", new Function[] { });
-            fv("Projektmanager", new[] { Administration });
-            fv("QM", new Function[] { });
-            fv("QMB", new Function[] { });
-            fv("QSB", new Function[] { });
-            fv("Qualitäts Management", new Function[] { });
-            fv("Qualitätsmanager", new[] { Administration });
-            fv("Rechnerisch prüfen", new Function[] { });
-            fv("Rechnungseingang", new Function[] { });
-            fv("Rechnungswesen", new[] { ControllingFunctions.ZentralePlanung });
-            fv("Risiko Management", new Function[] { });
-            fv("Risikomanager", new[] { Administration });
-            fv("Supply", new Function[] { });
-            fv("Supplymanager", new[] { Administration });
-            fv("Varial", new Function[] { });
-            fv("Vertrags Management", new Function[] { });
-            fv("Vertragsmanager", new[] { Administration });
-            fv("Zahlungsliste", new Function[] { });
-            fv("Zahlungsliste lesen", new Function[] { });
+            map("Administration", new[] { Administration });
+            map("Berichtswesen", new Function[] { });
+            map("Bestellgenehmigung", new Function[] { });
+            map("Bestellung", new Function[] { });
+            map("Bilanz", new[] { ControllingFunctions.Bilanz });
+            map("Controlling", new[] { Functions.Controlling });
+            map("Controllingmanager", new[] { StammdatenBearbeiten });
+            map("Facility Management", new Function[] { });
+            map("Facilitymanager", new[] { Administration });
+            map("Finanzplanung", new[] { ControllingFunctions.FinanzcontrollingFunctions.MittelfristigePläne });
+            map("FM", new Function[] { });
+            map("IBL", new[] { ControllingFunctions.IBL });
+            map("Inventar", new Function[] { });
+            map("Kalender", new Function[] { });
+            map("Kennzahlen", new Function[] { });
+            map("Kennzahlenmanager", new[] { Administration });
+            map("Leistungsanalyse", new Function[] { });
+            map("Personal", new[] { Personalverwaltung });
+            map("Planung", new[] { ControllingFunctions.Finanzcontrolling });
+            map("Projekt Management", new Function[] { });
+            map("Projektmanager", new[] { Administration });
+            map("QM", new Function[] { });
+            map("QMB", new Function[] { });
+            map("QSB", new Function[] { });
+            map("Qualitäts Management", new Function[] { });
+            map("Qualitätsmanager", new[] { Administration });
+            map("Rechnerisch prüfen", new Function[] { });
+            map("Rechnungseingang", new Function[] { });
+            map("Rechnungswesen", new[] { ControllingFunctions.ZentralePlanung });
+            map("Risiko Management", new Function[] { });
+            map("Risikomanager", new[] { Administration });
+            map("Supply", new Function[] { });
+            map("Supplymanager", new[] { Administration });
+            map("Varial", new Function[] { });
+            map("Vertrags Management", new Function[] { });
+            map("Vertragsmanager", new[] { Administration });
+            map("Zahlungsliste", new Function[] { });
+            map("Zahlungsliste lesen", new Function[] { });
             return functionMappings;
         }
     }
