@@ -36,7 +36,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
         {
             return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber)
                 .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber))
-                .Concat(GetDuplicateNames());;
+                .Concat(GetDuplicateNames());
         }
 
         /// <summary>

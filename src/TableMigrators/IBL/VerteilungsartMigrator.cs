@@ -34,7 +34,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.IBL
         {
             return CheckBaseReferenceBebuchbar<KostenartMigrator>("Kostenart", KostenartMigrator.BaseNumber)
                 .Concat(CheckBaseReferenceBebuchbar<KostenstelleMigrator>("Kostenstelle", KostenstelleMigrator.BaseNumber))
-                .Concat(GetDuplicateNames()); ;
+                .Concat(GetDuplicateNames());
         }
 
         private IEnumerable<CheckError> GetDuplicateNames()

@@ -184,7 +184,7 @@ namespace Telrovik.DataMigrationLayer.TableMigrators.Umlagen
             }
         }
 
-        protected virtual decimal GetDecimal(object input)
+        protected new virtual decimal GetDecimal(object input)
         {
             // Going through double and then rounding to four places turns an input of 0.123456
             // into 0.1235.
